@@ -1,5 +1,3 @@
-using ConfigHelper;
-using ConfigHelper.Utilities;
 using ManagedCommon.Utils;
 using ManagedCommon.Utils.Tracing;
 using PTQModel;
@@ -18,7 +16,6 @@ using System.Threading.Tasks;
 using System.Windows.Threading;
 using TaskQueue.DataAccess;
 using TaskQueue.PTQTaskFactory;
-using TaskQueue.PTQWrapperClasses;
 
 namespace TaskQueue
 {

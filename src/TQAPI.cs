@@ -1,4 +1,3 @@
-using ManagedCommon.Utils.Configuration;
 using ManagedCommon.Utils.Tracing;
 using System;
 using System.Net;
@@ -7,9 +6,7 @@ using System.Threading;
 using System.Xml;
 using TaskQueue.PTQTaskFactory;
 using System.Collections.Generic;
-using PTQTask;
 using System.Data.OleDb;
-using PTQDB;
 using System.Linq;
 using System.Windows.Threading;
 

@@ -1,4 +1,3 @@
-using Q_Utils;
 using TaskQueue.DataAccess;
 
 

@@ -71,7 +71,7 @@ namespace TaskQueue.PTQTaskFactory
              * This is the REST Identify
              *******************************************************/
             string oAuth_String = string.Empty;
-            if (Authorization == SERVICE_AUTHORIZATION.SIMPLEAUTH)
+            if (Authorization == SERVICE_AUTHORIZATION.SIMPLE_AUTH)
             {
                 oAuth_String = string.Format("Intuit_APIKey intuit_apikey={0}", QBProxy.GetSBSSettingsParameterFor("MAS.Rebill.SimpleAuthKey"));
             }

@@ -4,7 +4,7 @@ using System.Xml;
 using System.Threading;
 using ManagedCommon.Utils.Tracing;
 
-namespace TaskQueue.WELTETIATaskFactory.RebillDownloadTask
+namespace TaskQueue.PTQTaskFactory.RebillDownloadTask
 {
     /// <summary>
     /// Wraps one payment from the rebill JSON and turns it into a qbXML ReceivePaymentAdd request,

@@ -1,6 +1,6 @@
 using System.Collections.Generic;
 
-namespace TaskQueue.WELTETIATaskFactory.RebillDownloadTask
+namespace TaskQueue.PTQTaskFactory.RebillDownloadTask
 {
    
     /// <summary>
