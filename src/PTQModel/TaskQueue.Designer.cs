@@ -6,6 +6,11 @@ using System.Data.Objects.DataClasses;
 using System.Runtime.Serialization;
 using System.Xml.Serialization;
 
+[assembly: EdmSchemaAttribute()]
+[assembly: EdmRelationshipAttribute("PTQModel", "FK_tq_global_qmt_3_tq_qmt_tracker", "tq_qmt_tracker", System.Data.Metadata.Edm.RelationshipMultiplicity.One, typeof(PTQModel.tq_qmt_tracker), "tq_global_qmt", System.Data.Metadata.Edm.RelationshipMultiplicity.ZeroOrOne, typeof(PTQModel.tq_global_qmt), true)]
+[assembly: EdmRelationshipAttribute("PTQModel", "FK_tq_task_execution_2_tq_qmt_tracker", "tq_qmt_tracker", System.Data.Metadata.Edm.RelationshipMultiplicity.ZeroOrOne, typeof(PTQModel.tq_qmt_tracker), "tq_task_execution", System.Data.Metadata.Edm.RelationshipMultiplicity.Many, typeof(PTQModel.tq_task_execution), true)]
+[assembly: EdmRelationshipAttribute("PTQModel", "FK_tq_task_execution_1_tq_task_queue", "tq_task_queue", System.Data.Metadata.Edm.RelationshipMultiplicity.One, typeof(PTQModel.tq_task_queue), "tq_task_execution", System.Data.Metadata.Edm.RelationshipMultiplicity.Many, typeof(PTQModel.tq_task_execution), true)]
+
 namespace PTQModel
 {
     #region Contexts

@@ -85,7 +85,7 @@ namespace Sap.Data.SQLAnywhere
             "<Type Name=\"integer\" PrimitiveTypeKind=\"Int32\" />" +
             "<Type Name=\"smallint\" PrimitiveTypeKind=\"Int16\" />" +
             "<Type Name=\"bit\" PrimitiveTypeKind=\"Boolean\" />" +
-            "<Type Name=\"timestamp\" PrimitiveTypeKind=\"DateTime\" />" +
+            "<Type Name=\"timestamp\" PrimitiveTypeKind=\"DateTime\"><FacetDescriptions><Precision DefaultValue=\"6\" Constant=\"true\" /></FacetDescriptions></Type>" +
             "<Type Name=\"varchar\" PrimitiveTypeKind=\"String\"><FacetDescriptions>" +
             "<MaxLength Minimum=\"1\" Maximum=\"32767\" DefaultValue=\"32767\" Constant=\"false\" />" +
             "<Unicode DefaultValue=\"false\" Constant=\"true\" /><FixedLength DefaultValue=\"false\" Constant=\"true\" />" +
