@@ -151,30 +151,26 @@ namespace Sap.Data.SQLAnywhere
 
         public override int ExecuteNonQuery()
         {
-            try
-            {
-                using (NpgsqlCommand command = ToNpgsql())
-                    return command.ExecuteNonQuery();
-            }
-            catch (NpgsqlException e) { throw SAException.From(e); }
+            return Run(command => command.ExecuteNonQuery());
         }
 
         public override object ExecuteScalar()
         {
-            try
-            {
-                using (NpgsqlCommand command = ToNpgsql())
-                    return command.ExecuteScalar();
-            }
-            catch (NpgsqlException e) { throw SAException.From(e); }
+            return Run(command => command.ExecuteScalar());
         }
 
         protected override DbDataReader ExecuteDbDataReader(CommandBehavior behavior)
         {
+            return Run(command => new SADataReader(command.ExecuteReader()));
+        }
+
+        /// <summary>Runs the Npgsql command, reporting its errors as SAException.</summary>
+        private T Run<T>(Func<NpgsqlCommand, T> execute)
+        {
             try
             {
                 using (NpgsqlCommand command = ToNpgsql())
-                    return new SADataReader(command.ExecuteReader());
+                    return execute(command);
             }
             catch (NpgsqlException e) { throw SAException.From(e); }
         }

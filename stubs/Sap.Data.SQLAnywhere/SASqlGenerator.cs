@@ -376,8 +376,6 @@ namespace Sap.Data.SQLAnywhere
                     return "-(" + Scalar(((DbArithmeticExpression)e).Arguments[0]) + ")";
                 case DbExpressionKind.IsNull:
                     return "(" + Scalar(((DbIsNullExpression)e).Argument) + ") IS NULL";
-                case DbExpressionKind.Like:
-                    return "(" + Scalar(((DbLikeExpression)e).Argument) + " LIKE " + Scalar(((DbLikeExpression)e).Pattern) + ")";
                 case DbExpressionKind.Cast:
                     return "CAST(" + Scalar(((DbCastExpression)e).Argument) + " AS " + StoreTypeName(e.ResultType) + ")";
                 case DbExpressionKind.Case:
@@ -413,12 +411,6 @@ namespace Sap.Data.SQLAnywhere
             switch (f.Function.Name)
             {
                 case "Concat": return "concat(" + string.Join(", ", args) + ")";
-                case "Length": return "CAST(length(" + args[0] + ") AS integer)";
-                case "ToUpper": return "upper(" + args[0] + ")";
-                case "ToLower": return "lower(" + args[0] + ")";
-                case "Trim": return "trim(" + args[0] + ")";
-                case "CurrentDateTime": return "LOCALTIMESTAMP";
-                case "CurrentUtcDateTime": return "(now() AT TIME ZONE 'UTC')";
                 default:
                     throw new NotSupportedException("SQL Anywhere replacement: no SQL for function " + f.Function.FullName);
             }
