@@ -239,10 +239,12 @@ namespace TaskQueue
                 // resets the flag.
                 if (PaymentsLoginAvailable == true)
                 {
-                    uiDispatcher.BeginInvoke((Delegate)new Action(() =>
+                    // The (priority, delegate) form: Mono's WindowsBase leaves the
+                    // (delegate, priority, args) form unimplemented.
+                    uiDispatcher.BeginInvoke(DispatcherPriority.Background, (Delegate)new Action(() =>
                     {
                         QBProxy.Instance.ShowLoginIcon(bUpdateDB);
-                    }), DispatcherPriority.Background, null);
+                    }));
                     PaymentsLoginAvailable = false;
                 }
             }

@@ -13,7 +13,7 @@ namespace TaskQueue.Tests
 {
     public class MonitorTests
     {
-        private static string Date(DateTime d) { return d.ToString("yyyy-MM-dd HH:mm:ss"); }
+        internal static string Date(DateTime d) { return d.ToString("yyyy-MM-dd HH:mm:ss"); }
 
         [Fact]
         public void J1_StartWakeStop()
@@ -40,11 +40,11 @@ namespace TaskQueue.Tests
             Assert.Equal(QMT_STATUS.STOPPED, manager.GetQMTStatus());
         }
     
-        private static DateTime Past { get { return DateTime.UtcNow.AddSeconds(-5); } }
-        private static DateTime Tomorrow { get { return DateTime.UtcNow.AddDays(1); } }
+        internal static DateTime Past { get { return DateTime.UtcNow.AddSeconds(-5); } }
+        internal static DateTime Tomorrow { get { return DateTime.UtcNow.AddDays(1); } }
 
         /// <summary>Starts the queue as the host does, runs the test body, and closes the queue.</summary>
-        private static void WithQueue(Action<PTQManager> body)
+        internal static void WithQueue(Action<PTQManager> body)
         {
             PTQManager manager = PTQManager.GetPTQManagerInstance();
             manager.InstantiateTaskQueue(1, 1, 5, 0, 0, 0, 0, 0);
@@ -53,9 +53,20 @@ namespace TaskQueue.Tests
         }
 
         /// <summary>Waits until the task's states end as given, waking the monitor meanwhile.</summary>
-        private static void AssertEndsWith(PTQManager manager, long taskId, string states, int seconds = 60)
+        internal static void AssertEndsWith(PTQManager manager, long taskId, string states, int seconds = 60)
         {
             Assert.True(Db.WaitFor(() => { manager.NotifyQMTToWakeUp(); return Db.States(taskId).EndsWith(states); }, seconds), taskId + ": " + Db.States(taskId));
+        }
+
+        /// <summary>Runs the body with the given settings lines placed before the test settings (the first line for a key wins).</summary>
+        internal static void WithSettings(string lines, Action body)
+        {
+            string settings = Environment.GetEnvironmentVariable("TASKQUEUE_SETTINGS");
+            string changed = Path.GetTempFileName();
+            File.WriteAllText(changed, lines + "\n" + File.ReadAllText(settings));
+            Environment.SetEnvironmentVariable("TASKQUEUE_SETTINGS", changed);
+            try { body(); }
+            finally { Environment.SetEnvironmentVariable("TASKQUEUE_SETTINGS", settings); }
         }
 
         private static EntityConnection Connection()
@@ -64,7 +75,7 @@ namespace TaskQueue.Tests
             return new EntityConnection(layer.workspace, new SAConnection(layer.Connection));
         }
 
-        private static void SetPreference(string key, string value)
+        internal static void SetPreference(string key, string value)
         {
             Db.Exec("delete from qbadmingroup.tq_map where prefkey = @p0; insert into qbadmingroup.tq_map values (@p0, @p1, 0)", key, value);
         }
@@ -114,18 +125,8 @@ namespace TaskQueue.Tests
             Assert.False(AddTask.AddInstantFundingTask());
             Assert.Equal(-1, Db.TaskId("INSTANT", "NO_ID"));
 
-            string settings = Environment.GetEnvironmentVariable("TASKQUEUE_SETTINGS");
-            string masSettings = Path.GetTempFileName();
-            File.WriteAllText(masSettings, File.ReadAllText(settings).Replace("MASEnabled=false", "MASEnabled=true"));
-            Environment.SetEnvironmentVariable("TASKQUEUE_SETTINGS", masSettings);
-            try
-            {
-                WithQueue(manager => Assert.True(Db.WaitFor(() => Db.TaskId("RBLELIG", "NO_ID") > 0, 30)));
-            }
-            finally
-            {
-                Environment.SetEnvironmentVariable("TASKQUEUE_SETTINGS", settings);
-            }
+            WithSettings("MASEnabled=true", () =>
+                WithQueue(manager => Assert.True(Db.WaitFor(() => Db.TaskId("RBLELIG", "NO_ID") > 0, 30))));
         }
 
         [Fact]
