@@ -1,9 +1,14 @@
 // Stand-in: the host's SDK request processor (a COM server on the host's machines). A plain class
 // here: it keeps one connection and one session, refuses a request outside the open session, and
 // answers each XxxRq element of a request with an XxxRs element carrying statusCode,
-// statusSeverity and statusMessage.
+// statusSeverity and statusMessage. It keeps a company file in memory for the requests that the
+// download task sends (customers, custom fields, invoices, received payments), read from and saved
+// to the XML file that the settings key CompanyFile names; under onError="stopOnError" it stops at
+// the first request that fails. Any other request is answered with status 0.
 using System;
+using System.IO;
 using System.Xml;
+using ManagedConfigEngine;
 
 namespace Interop.QBXMLRP2
 {
@@ -11,6 +16,7 @@ namespace Interop.QBXMLRP2
     {
         private bool connectionOpen;
         private string ticket;
+        private XmlDocument company;
 
         /// <summary>The last request text that reached the processor, as it arrived.</summary>
         public static string LastRequest { get; private set; }
@@ -26,6 +32,12 @@ namespace Interop.QBXMLRP2
             if (!connectionOpen)
                 throw new InvalidOperationException("BeginSession: no open connection");
             ticket = Guid.NewGuid().ToString();
+            company = new XmlDocument();
+            string file = Settings.Get("CompanyFile");
+            if (file.Length > 0 && File.Exists(file))
+                company.Load(file);
+            else
+                company.AppendChild(company.CreateElement("CompanyFile"));
             return ticket;
         }
 
@@ -39,7 +51,7 @@ namespace Interop.QBXMLRP2
             XmlDocument rs = new XmlDocument();
             XmlElement msgsRs = rs.CreateElement("QBXMLMsgsRs");
             rs.AppendChild(rs.CreateElement("QBXML")).AppendChild(msgsRs);
-            foreach (XmlNode msgs in rq.GetElementsByTagName("QBXMLMsgsRq"))
+            foreach (XmlElement msgs in rq.GetElementsByTagName("QBXMLMsgsRq"))
             {
                 foreach (XmlNode node in msgs.ChildNodes)
                 {
@@ -49,13 +61,92 @@ namespace Interop.QBXMLRP2
                     XmlAttribute requestId = ((XmlElement)node).GetAttributeNode("requestID");
                     if (requestId != null)
                         answer.SetAttribute("requestID", requestId.Value);
-                    answer.SetAttribute("statusCode", "0");
-                    answer.SetAttribute("statusSeverity", "Info");
-                    answer.SetAttribute("statusMessage", "Status OK");
+                    int status = Answer((XmlElement)node, answer);
                     msgsRs.AppendChild(answer);
+                    if (status != 0 && msgs.GetAttribute("onError") == "stopOnError")
+                        break;
                 }
             }
+            string file = Settings.Get("CompanyFile");
+            if (file.Length > 0)
+            {
+                Directory.CreateDirectory(Path.GetDirectoryName(Path.GetFullPath(file)));
+                company.Save(file);
+            }
             return rs.OuterXml;
+        }
+
+        /// <summary>Carries out one request on the company file and sets its status on the answer.</summary>
+        private int Answer(XmlElement request, XmlElement answer)
+        {
+            string kind = request.Name.Substring(0, request.Name.Length - 2);
+            XmlElement add = request[kind];
+            switch (kind)
+            {
+                case "CustomerAdd":
+                    if (Customer(add["Name"].InnerText) != null)
+                        return Status(answer, 3100, "Error", "The name \"" + add["Name"].InnerText + "\" of the list element is already in use.");
+                    return Store(answer, add, "CustomerRet", "ListID");
+                case "DataExtDefAdd":
+                    foreach (XmlElement def in company.GetElementsByTagName("DataExtDefRet"))
+                        if (def["DataExtName"].InnerText == add["DataExtName"].InnerText)
+                            return Status(answer, 3100, "Error", "The name \"" + add["DataExtName"].InnerText + "\" of the list element is already in use.");
+                    return Store(answer, add, "DataExtDefRet", null);
+                case "DataExtAdd":
+                    return MissingCustomer(answer, add["ListObjRef"], "DataExt") ?? Store(answer, add, "DataExtRet", null);
+                case "InvoiceAdd":
+                    return MissingCustomer(answer, add["CustomerRef"], "Invoice") ?? Store(answer, add, "InvoiceRet", "TxnID");
+                case "ReceivePaymentAdd":
+                    return MissingCustomer(answer, add["CustomerRef"], "ReceivePayment") ?? Store(answer, add, "ReceivePaymentRet", "TxnID");
+                case "ReceivePaymentQuery":
+                    string refNumber = request["RefNumber"].InnerText;
+                    foreach (XmlElement payment in company.GetElementsByTagName("ReceivePaymentRet"))
+                        if (payment["RefNumber"].InnerText == refNumber)
+                            answer.AppendChild(answer.OwnerDocument.ImportNode(payment, true));
+                    if (!answer.HasChildNodes)
+                        return Status(answer, 500, "Warn", "The query request has not been fully completed. There was a required element (\"" + refNumber + "\") that could not be found in QuickBooks.");
+                    return Status(answer, 0, "Info", "Status OK");
+                default:
+                    return Status(answer, 0, "Info", "Status OK");
+            }
+        }
+
+        /// <summary>The customer with this name or ListID, or null.</summary>
+        private XmlElement Customer(string nameOrListId)
+        {
+            foreach (XmlElement customer in company.GetElementsByTagName("CustomerRet"))
+                if (customer["Name"].InnerText == nameOrListId || customer["ListID"].InnerText == nameOrListId)
+                    return customer;
+            return null;
+        }
+
+        private int? MissingCustomer(XmlElement answer, XmlElement customerRef, string objectName)
+        {
+            string customer = customerRef.FirstChild.InnerText;
+            if (Customer(customer) != null)
+                return null;
+            return Status(answer, 3140, "Error", "There is an invalid reference to QuickBooks Customer \"" + customer + "\" in the " + objectName + ".");
+        }
+
+        /// <summary>Keeps the added object in the company file under a new id and returns it in the answer.</summary>
+        private int Store(XmlElement answer, XmlElement add, string retName, string idName)
+        {
+            XmlElement ret = company.CreateElement(retName);
+            if (idName != null)
+                ret.AppendChild(company.CreateElement(idName)).InnerText = (company.DocumentElement.ChildNodes.Count + 1).ToString("X8") + "-" + DateTimeOffset.UtcNow.ToUnixTimeSeconds();
+            foreach (XmlNode child in add.ChildNodes)
+                ret.AppendChild(company.ImportNode(child, true));
+            company.DocumentElement.AppendChild(ret);
+            answer.AppendChild(answer.OwnerDocument.ImportNode(ret, true));
+            return Status(answer, 0, "Info", "Status OK");
+        }
+
+        private static int Status(XmlElement answer, int code, string severity, string message)
+        {
+            answer.SetAttribute("statusCode", code.ToString());
+            answer.SetAttribute("statusSeverity", severity);
+            answer.SetAttribute("statusMessage", message);
+            return code;
         }
 
         public void EndSession(string sessionTicket)

@@ -1,10 +1,13 @@
 // Replacement for the web services: the payments services that the QBPayments stand-in calls, the
 // rebill service and the tracking service, on one HttpListener at http://127.0.0.1:<ServicesPort>/
 // (settings file). The data file given as its argument seeds its state. It keeps every body it is
-// sent: a GET of the same path gives the last one back.
+// sent: a GET of the same path gives the last one back, and GET /tracking gives every body posted
+// to /tracking, one a line.
 using System;
 using System.Collections.Generic;
+using System.Collections;
 using System.IO;
+using System.Linq;
 using System.Net;
 using System.Text;
 using System.Web.Script.Serialization;
@@ -16,6 +19,7 @@ namespace ServicesServer
     {
         private static readonly JavaScriptSerializer Json = new JavaScriptSerializer();
         private static readonly Dictionary<string, byte[]> Received = new Dictionary<string, byte[]>();
+        private static readonly List<string> Tracked = new List<string>();
         private static Dictionary<string, object> state;
 
         public static int Main(string[] args)
@@ -56,9 +60,13 @@ namespace ServicesServer
                 {
                     request.InputStream.CopyTo(body);
                     Received[path] = body.ToArray();
+                    if (path == "/tracking")
+                        Tracked.Add(Encoding.UTF8.GetString(Received[path]));
                 }
                 Write(response, 200, "{}");
             }
+            else if (path == "/tracking")
+                Write(response, 200, string.Join("\n", Tracked));
             else if (path == "/payments/emv/parameters")
                 EmvParameters(request, response);
             else if (path.StartsWith("/payments/instantfunding/"))
@@ -68,6 +76,8 @@ namespace ServicesServer
                 response.StatusCode = 200;
                 response.OutputStream.Write(Received[path], 0, Received[path].Length);
             }
+            else if (path.StartsWith("/rebill/"))
+                Rebill(request, response, path.Split('/'));
             else
                 Write(response, 404, "{\"error\":\"nothing at " + path + "\"}");
         }
@@ -91,6 +101,41 @@ namespace ServicesServer
                 Write(response, 200, Json.Serialize(new Dictionary<string, object> { { "instantFundingEnabled", companies[authId] } }));
             else
                 Write(response, 404, "{\"error\":\"unknown company " + authId + "\"}");
+        }
+
+        /// <summary>
+        /// GET /rebill/{company auth id}/eligibility with the API key, and
+        /// GET /rebill/{company auth id}/payments?lastPaymentId=N&pageSize=M (the payments after N, at most M).
+        /// </summary>
+        private static void Rebill(HttpListenerRequest request, HttpListenerResponse response, string[] path)
+        {
+            Dictionary<string, object> rebill = (Dictionary<string, object>)state["rebill"];
+            Dictionary<string, object> companies = (Dictionary<string, object>)rebill["companies"];
+            if (path.Length != 4 || !companies.ContainsKey(path[2]) || (path[3] != "eligibility" && path[3] != "payments"))
+            {
+                Write(response, 404, "{\"error\":\"unknown company or resource\"}");
+                return;
+            }
+            Dictionary<string, object> company = (Dictionary<string, object>)companies[path[2]];
+            if (path[3] == "eligibility")
+            {
+                if (request.Headers["Authorization"] != "Intuit_APIKey intuit_apikey=" + rebill["apiKey"])
+                    Write(response, 401, "{\"error\":\"bad API key\"}");
+                else
+                {
+                    if (company.ContainsKey("retryAfterSeconds"))
+                        response.Headers["intuit_retry_after_seconds"] = company["retryAfterSeconds"].ToString();
+                    Write(response, 200, Json.Serialize(company["eligibility"]));
+                }
+                return;
+            }
+            Dictionary<string, string> query = request.QueryString.AllKeys.ToDictionary(key => key.Trim(), key => request.QueryString[key]);
+            long last = long.Parse(query["lastPaymentId"]);
+            List<object> page = ((IEnumerable)company["payments"]).Cast<Dictionary<string, object>>()
+                .Where(payment => Convert.ToInt64(payment["paymentId"]) > last)
+                .OrderBy(payment => Convert.ToInt64(payment["paymentId"]))
+                .Take(int.Parse(query["pageSize"])).Cast<object>().ToList();
+            Write(response, 200, Json.Serialize(new Dictionary<string, object> { { "payments", page } }));
         }
 
         private static void Write(HttpListenerResponse response, int status, string body)
