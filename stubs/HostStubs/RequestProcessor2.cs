@@ -17,6 +17,7 @@ namespace Interop.QBXMLRP2
         private bool connectionOpen;
         private string ticket;
         private XmlDocument company;
+        private string companyFilePath;
 
         /// <summary>The last request text that reached the processor, as it arrived.</summary>
         public static string LastRequest { get; private set; }
@@ -33,9 +34,9 @@ namespace Interop.QBXMLRP2
                 throw new InvalidOperationException("BeginSession: no open connection");
             ticket = Guid.NewGuid().ToString();
             company = new XmlDocument();
-            string file = Settings.Get("CompanyFile");
-            if (file.Length > 0 && File.Exists(file))
-                company.Load(file);
+            companyFilePath = Settings.Get("CompanyFile");
+            if (companyFilePath.Length > 0 && File.Exists(companyFilePath))
+                company.Load(companyFilePath);
             else
                 company.AppendChild(company.CreateElement("CompanyFile"));
             return ticket;
@@ -67,11 +68,10 @@ namespace Interop.QBXMLRP2
                         break;
                 }
             }
-            string file = Settings.Get("CompanyFile");
-            if (file.Length > 0)
+            if (companyFilePath.Length > 0)
             {
-                Directory.CreateDirectory(Path.GetDirectoryName(Path.GetFullPath(file)));
-                company.Save(file);
+                Directory.CreateDirectory(Path.GetDirectoryName(Path.GetFullPath(companyFilePath)));
+                company.Save(companyFilePath);
             }
             return rs.OuterXml;
         }

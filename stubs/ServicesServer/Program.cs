@@ -31,9 +31,10 @@ namespace ServicesServer
             }
             state = Json.Deserialize<Dictionary<string, object>>(File.ReadAllText(args[0]));
             HttpListener listener = new HttpListener();
-            listener.Prefixes.Add("http://127.0.0.1:" + Settings.Get("ServicesPort") + "/");
+            string prefix = "http://127.0.0.1:" + Settings.Get("ServicesPort") + "/";
+            listener.Prefixes.Add(prefix);
             listener.Start();
-            Console.WriteLine("listening on http://127.0.0.1:" + Settings.Get("ServicesPort") + "/");
+            Console.WriteLine("listening on " + prefix);
             while (true)
             {
                 HttpListenerContext context = listener.GetContext();
