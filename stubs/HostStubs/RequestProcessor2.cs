@@ -85,12 +85,12 @@ namespace Interop.QBXMLRP2
             {
                 case "CustomerAdd":
                     if (Customer(add["Name"].InnerText) != null)
-                        return Status(answer, 3100, "Error", "The name \"" + add["Name"].InnerText + "\" of the list element is already in use.");
+                        return Status(answer, 3100, "Error", "A customer named \"" + add["Name"].InnerText + "\" already exists.");
                     return Store(answer, add, "CustomerRet", "ListID");
                 case "DataExtDefAdd":
                     foreach (XmlElement def in company.GetElementsByTagName("DataExtDefRet"))
                         if (def["DataExtName"].InnerText == add["DataExtName"].InnerText)
-                            return Status(answer, 3100, "Error", "The name \"" + add["DataExtName"].InnerText + "\" of the list element is already in use.");
+                            return Status(answer, 3100, "Error", "A custom field named \"" + add["DataExtName"].InnerText + "\" already exists.");
                     return Store(answer, add, "DataExtDefRet", null);
                 case "DataExtAdd":
                     return MissingCustomer(answer, add["ListObjRef"], "DataExt") ?? Store(answer, add, "DataExtRet", null);
@@ -104,10 +104,10 @@ namespace Interop.QBXMLRP2
                         if (payment["RefNumber"].InnerText == refNumber)
                             answer.AppendChild(answer.OwnerDocument.ImportNode(payment, true));
                     if (!answer.HasChildNodes)
-                        return Status(answer, 500, "Warn", "The query request has not been fully completed. There was a required element (\"" + refNumber + "\") that could not be found in QuickBooks.");
-                    return Status(answer, 0, "Info", "Status OK");
+                        return Status(answer, 500, "Warn", "No received payment has the RefNumber \"" + refNumber + "\".");
+                    return Status(answer, 0, "Info", "Done");
                 default:
-                    return Status(answer, 0, "Info", "Status OK");
+                    return Status(answer, 0, "Info", "Done");
             }
         }
 
@@ -125,7 +125,8 @@ namespace Interop.QBXMLRP2
             string customer = customerRef.FirstChild.InnerText;
             if (Customer(customer) != null)
                 return null;
-            return Status(answer, 3140, "Error", "There is an invalid reference to QuickBooks Customer \"" + customer + "\" in the " + objectName + ".");
+            // The download task looks for "Customer" and the reference in this message.
+            return Status(answer, 3140, "Error", "The " + objectName + " refers to a Customer \"" + customer + "\" that the company file lacks.");
         }
 
         /// <summary>Keeps the added object in the company file under a new id and returns it in the answer.</summary>
@@ -138,7 +139,7 @@ namespace Interop.QBXMLRP2
                 ret.AppendChild(company.ImportNode(child, true));
             company.DocumentElement.AppendChild(ret);
             answer.AppendChild(answer.OwnerDocument.ImportNode(ret, true));
-            return Status(answer, 0, "Info", "Status OK");
+            return Status(answer, 0, "Info", "Done");
         }
 
         private static int Status(XmlElement answer, int code, string severity, string message)
