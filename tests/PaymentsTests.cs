@@ -3,14 +3,62 @@ using System.IO;
 using System.Diagnostics;
 using System.Linq;
 using System.Net;
+using System.Net.Sockets;
 using System.Threading.Tasks;
+using ManagedConfigEngine;
 using TaskQueue;
 using Xunit;
 using static TaskQueue.Tests.MonitorTests;
 
 namespace TaskQueue.Tests
 {
-    /// <summary>The payments task types, through the payments stand-in and the services server that .ci/run starts.</summary>
+    /// <summary>
+    /// The services server for the tests that talk to it: started from its build output with the tests'
+    /// settings and seed.json when nothing listens on ServicesPort, and stopped when those tests finish.
+    /// </summary>
+    [CollectionDefinition("Services")]
+    public sealed class ServicesServerFixture : ICollectionFixture<ServicesServerFixture>, IDisposable
+    {
+        private readonly Process server;
+
+        public ServicesServerFixture()
+        {
+            int port = int.Parse(Settings.Get("ServicesPort"));
+            if (Listening(port))
+                return;
+            server = Process.Start(new ProcessStartInfo("mono", "ServicesServer.exe ../../../seed.json")
+            {
+                WorkingDirectory = Path.GetFullPath("../../../../stubs/ServicesServer/bin/Debug/net48"),
+                UseShellExecute = false
+            });
+            Assert.True(Db.WaitFor(() => Listening(port), 30), "the services server did not start");
+        }
+
+        private static bool Listening(int port)
+        {
+            try
+            {
+                using (new TcpClient("127.0.0.1", port))
+                    return true;
+            }
+            catch (SocketException)
+            {
+                return false;
+            }
+        }
+
+        public void Dispose()
+        {
+            if (server == null)
+                return;
+            server.Kill();
+            server.WaitForExit();
+            server.Dispose();
+        }
+    }
+
+    /// <summary>The payments task types, through the payments stand-in and the services server.</summary>
+    [Collection("Services")]
     public class PaymentsTests
     {
         /// <summary>What the services server holds at a path, or null.</summary>

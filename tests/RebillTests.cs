@@ -9,6 +9,7 @@ using static TaskQueue.Tests.PaymentsTests;
 namespace TaskQueue.Tests
 {
     /// <summary>The rebill and tracking task types, against the services server and the company-file stand-in.</summary>
+    [Collection("Services")]
     public class RebillTests
     {
         [Fact]
