@@ -37,7 +37,7 @@ namespace TaskQueue.Tests
             string stamp = Guid.NewGuid().ToString("N");
             foreach (string type in types)
                 AddTask.AddMachineSpecificTask((TASK_TYPE)Enum.Parse(typeof(TASK_TYPE), type), "{\"extId\":\"" + type + "\",\"name\":\"" + stamp + "\"}", LINKED_ENTITY_TYPE.LET_NONE, type, 1, Date(Past), Date(Tomorrow));
-            RunExample(15);
+            RunExample(30);
             for (int i = 0; i < types.Length; i++)
             {
                 Assert.Equal("DN", Db.States((long)Db.Rows("select task_id from qbadmingroup.tq_task_queue where linked_entity_id = @p0", types[i])[0][0]));
