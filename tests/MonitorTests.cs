@@ -97,7 +97,8 @@ namespace TaskQueue.Tests
             Db.Reset();
             Assert.True(AddTask.AddGlobalTask(TASK_TYPE.TEST_TASK_SUCCESS, "{}", LINKED_ENTITY_TYPE.LET_NONE, "G", 1, Date(Past), Date(Tomorrow)));
             Assert.True(AddTask.AddMachineSpecificTask(TASK_TYPE.TEST_TASK_SUCCESS, "{}", LINKED_ENTITY_TYPE.LET_NONE, "M", 1, Date(Past), Date(Tomorrow)));
-            List<object[]> rows = Db.Rows("select task_owner_type, task_owner_value from qbadmingroup.tq_task_queue order by task_id");
+            // Only this test's rows: a queue closed by an earlier test may still add its start-up tasks.
+            List<object[]> rows = Db.Rows("select task_owner_type, task_owner_value from qbadmingroup.tq_task_queue where linked_entity_id in ('G', 'M') order by task_id");
             Assert.Equal("GLOBAL", rows[0][0]);
             Assert.Equal("MSPECIFIC", rows[1][0]);
             Assert.Equal("TEST-MACHINE-1", rows[1][1]);
