@@ -67,7 +67,7 @@ namespace TaskQueue.Tests
             try
             {
                 using (WebClient client = new WebClient())
-                    return client.DownloadString("http://127.0.0.1:18765" + path);
+                    return client.DownloadString("http://127.0.0.1:" + Settings.Get("ServicesPort") + path);
             }
             catch (WebException e) when (e.Response != null)
             {
