@@ -150,6 +150,7 @@ namespace TaskQueue.Tests
                 AssertEndsWith(manager, older, "SK");
                 AssertEndsWith(manager, newer, "DN");
             });
+            Assert.Equal(TASK_STATE.ALIVE, TaskHelper.GetTaskStateAsEnum(TaskHelper.GetTaskStateAsString(TASK_STATE.ALIVE)));
         }
 
         [Fact]

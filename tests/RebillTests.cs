@@ -25,6 +25,13 @@ namespace TaskQueue.Tests
             // The server's intuit_retry_after_seconds (7200) wins over the 7 days the rules give an eligible merchant.
             DateTime next = (DateTime)Db.Rows("select scheduled_date from qbadmingroup.tq_task_queue where task_type = 'RBLELIG' and task_id > @p0", task)[0][0];
             Assert.InRange(next, DateTime.UtcNow.AddMinutes(115), DateTime.UtcNow.AddMinutes(125));
+
+            // A merchant flag without the v2 flag and no retry header: the check still ends and the next one is queued.
+            Db.Reset();
+            AddTask.AddSingletonTask(TASK_TYPE.REBILL_ELIGIBILITY_CHECK, "REBILLELIGIBILITYCHECK", LINKED_ENTITY_TYPE.LET_NONE, "NO_ID", 0, Past, Tomorrow, "admin");
+            task = Db.TaskId("RBLELIG", "NO_ID");
+            WithSettings("CompanyFileAuthId=AUTH-REBILL-NO-V2", () => WithQueue(manager => AssertEndsWith(manager, task, "DN")));
+            Assert.Single(Db.Rows("select 1 from qbadmingroup.tq_task_queue where task_type = 'RBLELIG' and task_id > @p0", task));
         }
 
         [Fact]
@@ -64,8 +71,12 @@ namespace TaskQueue.Tests
             File.WriteAllText(companyFile, "<CompanyFile><CustomerRet><ListID>80000001-1700000000</ListID><Name>Grace Hopper</Name></CustomerRet></CompanyFile>");
             Assert.True(AddTask.AddDownloadTask());
             long download = Db.TaskId("DWLDTASK", "NO_ID");
-            // The SDK queries are paced 5 seconds apart: nine for these two payments.
-            RunExample(60);
+            // The SDK queries are paced 5 seconds apart: nine for these two payments. Under a culture
+            // with a decimal comma the amounts still go to the SDK with a point.
+            string culture = Environment.GetEnvironmentVariable("LC_ALL");
+            Environment.SetEnvironmentVariable("LC_ALL", "de_DE.UTF-8");
+            try { RunExample(60); }
+            finally { Environment.SetEnvironmentVariable("LC_ALL", culture); }
 
             Assert.Equal("DN", Db.States(download));
             Assert.Equal("102", Db.Rows("select prefvalue from qbadmingroup.tq_map where prefkey = 'LAST_PAYMENT_ID'")[0][0]);
@@ -76,6 +87,8 @@ namespace TaskQueue.Tests
             Assert.Equal("Ada Lovelace,Grace Hopper", Names(company, "//ReceivePaymentRet/CustomerRef/FullName"));
             Assert.Equal("Ada Lovelace", Names(company, "//InvoiceRet/CustomerRef/FullName"));
             Assert.Equal("7001", Names(company, "//DataExtRet/DataExtValue"));
+            Assert.Equal("50.00", Names(company, "//InvoiceRet/InvoiceLineAdd/Rate"));
+            Assert.Equal("50.00,25.50", Names(company, "//ReceivePaymentRet/TotalAmount"));
 
             // The next download asks after the last payment id: nothing new, nothing added twice.
             Db.Exec("update qbadmingroup.tq_task_queue set scheduled_date = now() at time zone 'UTC' - interval '1 minute' where task_type = 'DWLDTASK'");
@@ -84,6 +97,14 @@ namespace TaskQueue.Tests
             company.Load(companyFile);
             Assert.Equal(2, company.SelectNodes("//ReceivePaymentRet").Count);
             Assert.Equal(3, Db.Rows("select 1 from qbadmingroup.tq_task_queue where task_type = 'DWLDTASK'").Count);
+
+            // No answer from the rebill service: the download fails with the connection's own error.
+            long unanswered = Db.TaskId("DWLDTASK", "NO_ID");
+            Db.Exec("update qbadmingroup.tq_task_queue set scheduled_date = now() at time zone 'UTC' - interval '1 minute' where task_id = @p0", unanswered);
+            RunExample(15, "MAS.RebillBaseURL=http://127.0.0.1:1/rebill");
+            object[] failed = Db.Rows("select execution_status, error_details from qbadmingroup.tq_task_execution where task_id = @p0 order by pending_retries desc", unanswered)[0];
+            Assert.Equal("FL", failed[0]);
+            Assert.Contains("ConnectFailure", (string)failed[1]);
         }
 
         private static string Names(XmlDocument company, string xpath)

@@ -248,6 +248,7 @@ namespace TaskQueue.PTQTaskFactory
             myTaskObject.GetCancellationToken().ThrowIfCancellationRequested();
             DTask_Results taskResult = DTask_Results.TASK_FAILED;
             tId = string.Empty;
+            RESTResponseModel rm = null;
             try
             {
                 string key = "MAS.Rebill.DownloadPayment";
@@ -257,12 +258,9 @@ namespace TaskQueue.PTQTaskFactory
                 rr.URLParameter = $"{QBProxy.GetCompanyFileAuthId()}/{QBProxy.GetSBSSettingsParameterFor(key)}";
                 rr.Method = "GET";
                 rr.QueryParameter = "lastPaymentId=" + lastPaymentID.ToString();
-                // The space after the ampersand is part of the query string sent.
-                rr.QueryParameter += "& pageSize=" + pageSize.ToString();
+                rr.QueryParameter += "&pageSize=" + pageSize.ToString();
                 //These extra headers are needed and REST calls fail without it on server side
                 rr.ContentEncoding = "gzip,deflate";
-
-                RESTResponseModel rm = null;
 
                 int retry = 0;
                 // A 401 refreshes the payment auth cache and re-checks sign-in once, then sends
@@ -300,13 +298,16 @@ namespace TaskQueue.PTQTaskFactory
                     errorDescription = rm.Body;
                     errorCode = rm.StatusCode;
                 }
-                rm.Dispose();
             }
             catch (Exception ex)
             {
                 taskResult = DTask_Results.TASK_FAILED;
                 errorDescription = ex.Message;
                 ManagedCommon.Utils.Tracing.TraceMessage.Error(ex.Message);
+            }
+            finally
+            {
+                rm?.Dispose();
             }
            return taskResult;
         }

@@ -50,9 +50,10 @@ namespace TaskQueue.PTQTaskFactory
                 webRequest.ContentType = model.ContentType;
                 webRequest.ContentLength = data.Length;
 
-                Stream dataStream = webRequest.GetRequestStream();
-                dataStream.Write(data, 0, data.Length);
-                dataStream.Close();
+                using (Stream dataStream = webRequest.GetRequestStream())
+                {
+                    dataStream.Write(data, 0, data.Length);
+                }
             }
             
         }
@@ -89,8 +90,11 @@ namespace TaskQueue.PTQTaskFactory
             {
                 responseModel.StatusCode = (int)response.StatusCode;
                 responseModel.Header = response.Headers;
-                reader=new StreamReader(response.GetResponseStream()); 
-                responseModel.Body = reader.ReadToEnd();
+                using (response)
+                using (reader = new StreamReader(response.GetResponseStream()))
+                {
+                    responseModel.Body = reader.ReadToEnd();
+                }
             }
             else
             {

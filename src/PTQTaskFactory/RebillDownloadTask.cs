@@ -695,10 +695,9 @@ namespace TaskQueue.PTQTaskFactory
                         else
                             itemRef.AppendChild(MakeSimpleElem(doc, "FullName", lineItem.name));
                         invoiceLine.AppendChild(MakeSimpleElem(doc, "Quantity", lineItem.lQty.ToString()));
-                        // "F" gives the current culture's default decimal digits, for example 12.5
-                        // becomes "12.50" under en-US. A culture with a comma decimal separator
-                        // would write "12,50".
-                        invoiceLine.AppendChild(MakeSimpleElem(doc, "Rate", lineItem.lPrice.ToString("F")));
+                        // "F" gives two decimal digits with a point whatever the culture, for
+                        // example 12.5 becomes "12.50".
+                        invoiceLine.AppendChild(MakeSimpleElem(doc, "Rate", lineItem.lPrice.ToString("F", System.Globalization.CultureInfo.InvariantCulture)));
                     }
                     else
                     {

@@ -153,16 +153,15 @@ namespace TaskQueue.PTQTaskFactory
                             var javaScriptSerializer = new System.Web.Script.Serialization.JavaScriptSerializer();
                             var eligibilityRESTResponse = javaScriptSerializer.Deserialize<EligibilityRESTResponse>(rebillJSON);
                             // A missing body, or a rebill merchant not yet on v2, is rechecked in
-                            // 2 hours. A null RebillMerchant or Rebillv2Enabled throws here, and
-                            // the AggregateException catch does not handle it.
+                            // 2 hours. A missing flag matches neither "True" nor "False".
                             if ( eligibilityRESTResponse == null ||
-                                (eligibilityRESTResponse.RebillMerchant.Equals("True", StringComparison.OrdinalIgnoreCase)
-                                  && eligibilityRESTResponse.Rebillv2Enabled.Equals("False", StringComparison.OrdinalIgnoreCase)))
+                                (string.Equals(eligibilityRESTResponse.RebillMerchant, "True", StringComparison.OrdinalIgnoreCase)
+                                  && string.Equals(eligibilityRESTResponse.Rebillv2Enabled, "False", StringComparison.OrdinalIgnoreCase)))
                                 scheduledTime = scheduledTime.AddHours(2);
                             else
                             {
                                 // Not a rebill merchant: recheck daily.
-                                if (eligibilityRESTResponse.RebillMerchant.Equals("False", StringComparison.OrdinalIgnoreCase))
+                                if (string.Equals(eligibilityRESTResponse.RebillMerchant, "False", StringComparison.OrdinalIgnoreCase))
                                     scheduledTime = scheduledTime.AddDays(retryAfterDays);
                                 else
                                 {

@@ -180,8 +180,8 @@ namespace TaskQueue.PTQTaskFactory
         {
             if (disposing)
             {
-                // Header can be null when no response arrived, in which case this call throws.
-                Header.Clear();
+                // Header stays null when no response arrived.
+                Header?.Clear();
                 Body = string.Empty;
             }
         }

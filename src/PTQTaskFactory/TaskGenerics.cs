@@ -50,8 +50,8 @@ namespace TaskQueue.PTQTaskFactory
 		/// <param name="taskState"></param>
 		public static TASK_STATE GetTaskStateAsEnum(string taskState)
 		{
-			// Any code not listed falls back to FAILED_PERMANENTLY. This includes null,
-			// "UNDEFINED" and "AL", even though GetTaskStateAsString writes "AL" for ALIVE.
+			// Any code not listed falls back to FAILED_PERMANENTLY. This includes null and
+			// "UNDEFINED".
 			switch(taskState)
 			{
 				case "SH":
@@ -70,6 +70,8 @@ namespace TaskQueue.PTQTaskFactory
 					return TASK_STATE.ABORTED;
 				case "FP":
 					return TASK_STATE.FAILED_PERMANENTLY;
+				case "AL":
+					return TASK_STATE.ALIVE;
 				default:
 					return TASK_STATE.FAILED_PERMANENTLY;
 			}
@@ -819,6 +821,7 @@ namespace TaskQueue.PTQTaskFactory
 
                                 if (httpWebResp != null && httpWebResp.StatusCode == System.Net.HttpStatusCode.Unauthorized && retryAttempts == 0)
                                 {
+                                    httpWebResp.Close();
                                     QBProxy.Instance.InitalizePaymentAuthCache();
                                     bool isLoggedin = false;
                                     QBProxy.Instance.IsUserSignedinToPayments(isLoggedin);

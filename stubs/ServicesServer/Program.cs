@@ -130,7 +130,7 @@ namespace ServicesServer
                 }
                 return;
             }
-            Dictionary<string, string> query = request.QueryString.AllKeys.ToDictionary(key => key.Trim(), key => request.QueryString[key]);
+            Dictionary<string, string> query = request.QueryString.AllKeys.ToDictionary(key => key, key => request.QueryString[key]);
             long last = long.Parse(query["lastPaymentId"]);
             List<object> page = ((IEnumerable)company["payments"]).Cast<Dictionary<string, object>>()
                 .Where(payment => Convert.ToInt64(payment["paymentId"]) > last)

@@ -227,8 +227,8 @@ namespace TaskQueue.PTQTaskFactory.RebillDownloadTask
 
             InvAddNode.AppendChild(MakeSimpleElem(doc, "TxnDate", dtstrInEpoch));
             InvAddNode.AppendChild(MakeSimpleElem(doc, "RefNumber", REFNUMBER_REBILL + this.paymentJSON.sPaymentId));
-            // "F" formats with two decimals by default, so 12.5 becomes "12.50".
-            InvAddNode.AppendChild(MakeSimpleElem(doc, "TotalAmount", this.paymentJSON.dAmount.ToString("F")));
+            // "F" formats with two decimals and a point in any culture, so 12.5 becomes "12.50".
+            InvAddNode.AppendChild(MakeSimpleElem(doc, "TotalAmount", this.paymentJSON.dAmount.ToString("F", System.Globalization.CultureInfo.InvariantCulture)));
 
             XmlElement TTNode = doc.CreateElement("PaymentMethodRef");
             InvAddNode.AppendChild(TTNode);
@@ -282,7 +282,7 @@ namespace TaskQueue.PTQTaskFactory.RebillDownloadTask
                 // through the shared uniRef.
                 TxnIDNode.SetAttribute("useMacro", uniRef);
 
-                AppliedToTxnAddNode.AppendChild(MakeSimpleElem(doc, "PaymentAmount", this.paymentJSON.dAmount.ToString("F")));
+                AppliedToTxnAddNode.AppendChild(MakeSimpleElem(doc, "PaymentAmount", this.paymentJSON.dAmount.ToString("F", System.Globalization.CultureInfo.InvariantCulture)));
             }
             else
             {
@@ -410,9 +410,7 @@ namespace TaskQueue.PTQTaskFactory.RebillDownloadTask
         /// </summary>
         public bool IsValidPayment()
         {
-            // This passes a null paymentJSON whenever CustomerID is not empty; the next check then
-            // reads paymentJSON.
-            if (paymentJSON == null && this.CustomerID.Length <= 0)
+            if (paymentJSON == null)
             {
                 TraceMessage.Error("FuncName:Invalid payment: payment JSON is Empty ");
                 return false;

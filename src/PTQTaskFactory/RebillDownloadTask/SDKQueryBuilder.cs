@@ -268,8 +268,8 @@ namespace TaskQueue.PTQTaskFactory.RebillDownloadTask
                         // false and errcode untouched.
                         if (SDKErrorType.FAILED == tempErrorType)
                         {
-                            errcode = sdkError.errStatusCode.Length > 0 ? Convert.ToInt32(sdkError.errStatusCode) : -1;
-                            errDesc = sdkError.errMessage;
+                            errcode = sdkError != null && sdkError.errStatusCode.Length > 0 ? Convert.ToInt32(sdkError.errStatusCode) : -1;
+                            errDesc = sdkError?.errMessage ?? errDesc;
                             ++dtDownloadResults.customerFailed;
                             eDtErrorType = DTErrorType.CONTINUE_TO_NEXT_PAYMENT;   //Dont Stop All customer just continue with rest
                             runAgain = false;
@@ -286,8 +286,8 @@ namespace TaskQueue.PTQTaskFactory.RebillDownloadTask
                     }
                     if (SDKErrorType.FAILED == errorType)
                     {
-                        errcode = sdkError.errStatusCode.Length > 0 ? Convert.ToInt32(sdkError.errStatusCode) : -1;
-                        errDesc = sdkError.errMessage;
+                        errcode = sdkError != null && sdkError.errStatusCode.Length > 0 ? Convert.ToInt32(sdkError.errStatusCode) : -1;
+                        errDesc = sdkError?.errMessage ?? errDesc;
                         TraceMessage.Error("BuildandExecuteSDKQuery: Failed to add payment " + payment.GetPaymentID().ToString());
                         TraceMessage.Info("Number of Payments failed so far :" + (dtDownloadResults.totalpaymentsFailed + dtDownloadResults.paymentsFailed).ToString());
                     }
