@@ -230,6 +230,7 @@ namespace TaskQueue
 
                         qbPaymentsInitalizePayCacheMethod = qbPaymentsSignInType.GetMethod("InitalizePaymentCache");
                         qbPaymentsInitalizePayCacheMethodSharedTokens = qbPaymentsSignInType.GetMethod("InitalizePaymentCacheSharedTokens");
+                        qbPaymentsGetOAuthCredentialsMethod = qbPaymentsSignInType.GetMethod("GetOAuthCredentials");
                         qbPayments_determineMethodToUse_Method = qbPaymentsSignInType.GetMethod("determineMethodToUse");
                         qbPayments_whichMethodTouse_Method = qbPaymentsSignInType.GetMethod("whichMethodTouse");
                         qbClearQBPaymentsInstance = qbPaymentsSignInType.GetMethod("ClearQBPaymentsInstance");
@@ -356,9 +357,10 @@ namespace TaskQueue
             {
                 if (qbPaymentsSignInObj != null)
                 {
-                  // Passes null arguments to a method bound with two bool parameters, so
-                  // reflection throws a parameter-count exception, and nothing here catches it.
-                  isSignedin = (bool)qbSignInMethod.Invoke(qbPaymentsSignInObj, null);
+                  // The bound overload takes two bools: show the sign-in, and whether the caller
+                  // is on the UI thread.
+                  object[] lstArgs = new object[] { true, QueueMonitor.uiDispatcher != null && QueueMonitor.uiDispatcher.CheckAccess() };
+                  isSignedin = (bool)qbSignInMethod.Invoke(qbPaymentsSignInObj, lstArgs);
                     
                 }
             }
@@ -559,10 +561,7 @@ namespace TaskQueue
         public OAuthCredentials GetPayOAuthCredentials()
         {
             OAuthCredentials cred = null;
-            // The test is on the cache-init method, but the method invoked is
-            // qbPaymentsGetOAuthCredentialsMethod, which nothing here binds, so calling it on a
-            // null reference throws NullReferenceException once the test passes.
-            if(qbPaymentsInitalizePayCacheMethod != null)
+            if(qbPaymentsGetOAuthCredentialsMethod != null)
             {
                 if (qbPaymentsSignInObj != null)
                 {

@@ -136,11 +136,11 @@ namespace TaskQueue
             QBProxy.InitializeCoreVariables();
 
             // Only values between 1 minute and below the current sleep time are taken. For
-            // example, 2 gives 50000 * 2 = 100000 ms for both the loop sleep and the results-queue
+            // example, 2 gives 60000 * 2 = 120000 ms for both the loop sleep and the results-queue
             // timeout.
-            if (QMTSleepTimeInMinutes > 0 && QMTSleepTimeInMinutes < currentSleepTimeForQMT)
+            if (QMTSleepTimeInMinutes > 0 && QMTSleepTimeInMinutes < currentSleepTimeForQMT / 60000)
             {
-                currentSleepTimeForQMT = 50000 * QMTSleepTimeInMinutes;
+                currentSleepTimeForQMT = 60000 * QMTSleepTimeInMinutes;
                 ResultsQueue.GetResultsQueue().SetQueueTimeOut(currentSleepTimeForQMT);
             }  
 
@@ -198,10 +198,9 @@ namespace TaskQueue
                 // LongRunning gives the loop its own thread instead of tying up a pool thread for
                 // the life of the app.
                 Task t = new Task(QMTMainLoop, TaskCreationOptions.LongRunning);
-                t.Start();
-                // RUNNING is set right after Start, while the loop may already have switched to
-                // SLEEPING. A start that throws leaves the status unchanged.
+                // RUNNING is set before Start, so the loop's own SLEEPING is never overwritten.
                 qmtStatus = QMT_STATUS.RUNNING;
+                t.Start();
             }
             catch (AggregateException ex)
             {
@@ -402,8 +401,8 @@ namespace TaskQueue
 
         /// <summary>
         /// Returns [UID, PWD] taken from a semicolon-separated connection string, with double
-        /// quotes removed. An entry stays null when its attribute is absent. The text after the
-        /// first '=' is taken, so a value that itself contains '=' is cut short.
+        /// quotes removed. An entry stays null when its attribute is absent. All the text after the
+        /// first '=' is taken.
         /// </summary>
         private String[] Processtokens(String conn)
         {
@@ -417,11 +416,11 @@ namespace TaskQueue
                 // last in the string wins.
                 if (attribute.ToUpper().Contains("UID="))
                 {
-                    token[0] = attribute.Split('=')[1].Replace(doubleQuate, "");
+                    token[0] = attribute.Split(new[] { '=' }, 2)[1].Replace(doubleQuate, "");
                 }
                 else if (attribute.ToUpper().Contains("PWD="))
                 {
-                    token[1] = attribute.Split('=')[1].Replace(doubleQuate, "");
+                    token[1] = attribute.Split(new[] { '=' }, 2)[1].Replace(doubleQuate, "");
                 }
             }
             return token;
@@ -467,16 +466,18 @@ namespace TaskQueue
         {
             try
             {
-                SAConnection saConnection = new SAConnection(_tqdataLayer.Connection);
-                EntityConnection entityConnection = new EntityConnection(_tqdataLayer.workspace, saConnection);
+                using (SAConnection saConnection = new SAConnection(_tqdataLayer.Connection))
+                {
+                    EntityConnection entityConnection = new EntityConnection(_tqdataLayer.workspace, saConnection);
 
-                GetNewQMTId(ref entityConnection);
-                //Recovery from global lock 
-                RunGlobalLockRecovery(ref entityConnection);
-                // false limits this recovery to this machine's MACHINE_SPECIFIC tasks. Global
-                // tasks are recovered only after the lock is held.
-                RunCrashRecovery(ref entityConnection, false);
-                RunSingletonRecovery(ref entityConnection);
+                    GetNewQMTId(ref entityConnection);
+                    //Recovery from global lock 
+                    RunGlobalLockRecovery(ref entityConnection);
+                    // false limits this recovery to this machine's MACHINE_SPECIFIC tasks. Global
+                    // tasks are recovered only after the lock is held.
+                    RunCrashRecovery(ref entityConnection, false);
+                    RunSingletonRecovery(ref entityConnection);
+                }
             }
             catch (EntityCommandExecutionException ex)
             {
@@ -581,8 +582,8 @@ namespace TaskQueue
 
                 if (qmtList.Count > 0)
                 {
-                    // This query is enumerated while UpdateResultsToDB issues more commands on the
-                    // same connection.
+                    // Materialised by ToList before the loop, because UpdateResultsToDB issues more
+                    // commands on the same connection.
                     var tasksToMarkAborted = tqEntites.tq_task_execution.Where(e => qmtList.Contains((long)e.qmt_id) 
                         && e.execution_status == STR_STARTED)
                         .Join(tqEntites.tq_task_queue, recsToExecute => recsToExecute.task_id,
@@ -596,7 +597,7 @@ namespace TaskQueue
                             e.recsData.task_type,
                         });
 
-                    foreach (var oneTask in tasksToMarkAborted)
+                    foreach (var oneTask in tasksToMarkAborted.ToList())
                     {
                         TaskResponse tResp = GetTaskRespAborted(oneTask.task_id, oneTask.task_owner_type, oneTask.task_uuid, TaskHelper.GetTaskTypeEnum(oneTask.task_type));
                         UpdateResultsToDB(tResp, ref entityConnection);
@@ -1500,10 +1501,9 @@ namespace TaskQueue
                     // claimed by one owner type blocks the same key in the later reads.
                     List<String> linked_entity_list = new List<String>();
 
-                    var newTasksList = ReadNewTasksFromTaskQueue(ref tqEntites, recsToFetch, supportedTaskTypes, ref linked_entity_list, TASK_OWNER_TYPE.SINGLETON);
-                    // This is an assignment, not an addition. The later owner types add to the
-                    // singleton count.
-                    recordFetchedCount = RunTheNewTasks(ref tqEntites, ref linked_entity_list, newTasksList);
+                    var newTasksList = ReadNewTasksFromTaskQueue(ref tqEntites, recsToFetch - recordFetchedCount, supportedTaskTypes, ref linked_entity_list, TASK_OWNER_TYPE.SINGLETON);
+                    // Every round adds to the count, so all rounds together keep to recsToFetch.
+                    recordFetchedCount += RunTheNewTasks(ref tqEntites, ref linked_entity_list, newTasksList);
                     newTasksList.Clear();
                     if (HasGlobalLock() && recordFetchedCount < recsToFetch)
                     {

@@ -7,6 +7,7 @@ namespace TaskQueue
     public class ResultsQueue
     {
         static ResultsQueue resultsQueue;
+        static readonly object resultsQueueLock = new object();
         BlockingCollection<PTQTaskFactory.TaskResponse> blockingResultsCollection = new BlockingCollection<PTQTaskFactory.TaskResponse>();
         CancellationToken cancel_tkn;
         /// <summary>
@@ -20,17 +21,20 @@ namespace TaskQueue
         }
 
         /// <summary>
-        /// Lazy singleton with no lock, so two threads calling first at the same moment could each
-        /// create an instance.
+        /// Lazy singleton under a lock, so threads calling first at the same moment share one
+        /// instance.
         /// </summary>
         public static ResultsQueue GetResultsQueue()
         {
-            if (resultsQueue == null)
+            lock (resultsQueueLock)
             {
-                resultsQueue = new ResultsQueue();
-            }
+                if (resultsQueue == null)
+                {
+                    resultsQueue = new ResultsQueue();
+                }
 
-            return resultsQueue;
+                return resultsQueue;
+            }
         }
 
 		//Reduces the time out period while unit testing

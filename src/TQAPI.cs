@@ -84,6 +84,8 @@ namespace TaskQueue
             {
                 TraceMessage.Error(ex.Message);
                 Featuresbridge.LogOPSErrorMsg("TaskQueue: " + ex.Message);
+                // Whatever was opened before the failure is closed again.
+                CloseSDKConnection();
                 return false;
             }
         }
@@ -218,7 +220,13 @@ namespace TaskQueue
             for (int index = 0; index < inXML.Length; index++)
             {
                 char c = inXML[index];
-                if (c > 127)
+                if (char.IsSurrogatePair(inXML, index))
+                {
+                    // A character outside the basic plane is one reference, not two halves.
+                    returnXML.Append(string.Format("&#{0};", char.ConvertToUtf32(inXML, index)));
+                    index++;
+                }
+                else if (c > 127)
                 {
                     returnXML.Append(string.Format("&#{0};", (int)c));
                 }

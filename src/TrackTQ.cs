@@ -260,11 +260,10 @@ namespace TaskQueue
 
                 byte[] postBytes = Encoding.UTF8.GetBytes(data);
                 request.ContentLength = postBytes.Length;
-                // The stream is closed by hand, not disposed by using, so if Write throws it is
-                // left open until collected.
-                Stream requestStream = request.GetRequestStream();
-                requestStream.Write(postBytes, 0, postBytes.Length);
-                requestStream.Close();
+                using (Stream requestStream = request.GetRequestStream())
+                {
+                    requestStream.Write(postBytes, 0, postBytes.Length);
+                }
 
                 // The "as" cast yields null for a response that is not HTTP, and the next line
                 // then throws, which the catch below absorbs.

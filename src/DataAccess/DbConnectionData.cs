@@ -31,9 +31,8 @@ namespace TaskQueue.DataAccess
 
         private void ProcessConnection(string con, bool callFromQb)
         {
-            // Keys are matched by a case-insensitive substring, so "XUID=" also matches UID=. Only
-            // the text between the first and second '=' is kept, so a value that contains '=' is
-            // cut short. A null con throws here.
+            // Keys are matched by a case-insensitive substring, so "XUID=" also matches UID=. All
+            // the text after the first '=' is kept. A null con throws here.
             String[] parseCon = con.Split(';');
             // Double quotes are removed from every value.
             String cNull = '"'.ToString();
@@ -41,19 +40,19 @@ namespace TaskQueue.DataAccess
             {
                 if (str.ToUpper().Contains("UID="))
                 {
-                    this.Uid = str.Split('=')[1].Replace(cNull, "");
+                    this.Uid = str.Split(new[] { '=' }, 2)[1].Replace(cNull, "");
                 }
                 else if (str.ToUpper().Contains("PWD="))
                 {
-                    this.Password = str.Split('=')[1].Replace(cNull, "");
+                    this.Password = str.Split(new[] { '=' }, 2)[1].Replace(cNull, "");
                 }
                 else if (str.ToUpper().Contains("ENG=") || (str.ToUpper().Contains("SERVERNAME")))
                 {
-                    this.DataEngine = str.Split('=')[1].Replace(cNull, "");
+                    this.DataEngine = str.Split(new[] { '=' }, 2)[1].Replace(cNull, "");
                 }
                 else if (str.ToUpper().Contains("DBF="))
                 {
-                    this.FileName = str.Split('=')[1].Replace(cNull, "");
+                    this.FileName = str.Split(new[] { '=' }, 2)[1].Replace(cNull, "");
                 }
             }
             // A QuickBooks caller leaves out DatabaseFile and connects to the server only.
