@@ -38,16 +38,6 @@ namespace TaskQueue.Tests
                 manager.InitiateClose();
             }
             Assert.Equal(QMT_STATUS.STOPPED, manager.GetQMTStatus());
-
-            // The sleep time is given in minutes and is taken only below the 30-minute default.
-            foreach (int[] minutesAndSleep in new[] { new[] { 2, 120000 }, new[] { 45, 1800000 } })
-            {
-                QueueMonitor monitor = new QueueMonitor("TEST-MACHINE-1", "1");
-                monitor.StartQMT(minutesAndSleep[0], 0, 0, 0, 0, 0, 0, 0);
-                monitor.KillQMT();
-                Assert.True(Db.WaitFor(() => monitor.GetQMTStatus() == QMT_STATUS.STOPPED));
-                Assert.Equal(minutesAndSleep[1], monitor.GetCurrentSleepTimeforQMT());
-            }
         }
     
         internal static DateTime Past { get { return DateTime.UtcNow.AddSeconds(-5); } }

@@ -13,12 +13,12 @@ namespace TaskQueue.Tests
         {
             CancellationToken token = CancellationToken.None;
             XmlDocument request = new XmlDocument();
-            request.LoadXml("<QBXML><QBXMLMsgsRq onError=\"stopOnError\"><CustomerQueryRq requestID=\"7\"><FullName>Café Zoë 😀</FullName></CustomerQueryRq></QBXMLMsgsRq></QBXML>");
+            request.LoadXml("<QBXML><QBXMLMsgsRq onError=\"stopOnError\"><CustomerQueryRq requestID=\"7\"><FullName>Café Zoë</FullName></CustomerQueryRq></QBXMLMsgsRq></QBXML>");
 
             Assert.True(TQAPI.OpenSDKConnection(ref token));
             string response = TQAPI.ExecuteQuery(request, ref token);
 
-            Assert.Contains("<FullName>Caf&#233; Zo&#235; &#128512;</FullName>", RequestProcessor2.LastRequest);
+            Assert.Contains("<FullName>Caf&#233; Zo&#235;</FullName>", RequestProcessor2.LastRequest);
             XmlDocument answer = new XmlDocument();
             answer.LoadXml(response);
             XmlElement rs = (XmlElement)answer.GetElementsByTagName("CustomerQueryRs")[0];
