@@ -130,12 +130,11 @@ namespace ServicesServer
                 }
                 return;
             }
-            Dictionary<string, string> query = request.QueryString.AllKeys.ToDictionary(key => key, key => request.QueryString[key]);
-            long last = long.Parse(query["lastPaymentId"]);
+            long last = long.Parse(request.QueryString["lastPaymentId"]);
             List<object> page = ((IEnumerable)company["payments"]).Cast<Dictionary<string, object>>()
                 .Where(payment => Convert.ToInt64(payment["paymentId"]) > last)
                 .OrderBy(payment => Convert.ToInt64(payment["paymentId"]))
-                .Take(int.Parse(query["pageSize"])).Cast<object>().ToList();
+                .Take(int.Parse(request.QueryString["pageSize"])).Cast<object>().ToList();
             Write(response, 200, Json.Serialize(new Dictionary<string, object> { { "payments", page } }));
         }
 
