@@ -19,7 +19,7 @@ namespace TaskQueue.PTQTaskFactory
         {
             get
             {
-                return GetIntValueFromDCEConfig("Enabled", 0) == 1;
+                return GetIntValueFromDCEConfig(IFConsts.InstantFundingTaskEnabledConfig, 0) == 1;
             }
         }
 
@@ -31,7 +31,7 @@ namespace TaskQueue.PTQTaskFactory
         {
             get
             {
-                return GetIntValueFromDCEConfig("ScheduledDays", 1);
+                return GetIntValueFromDCEConfig(IFConsts.InstantFundingScheduledDaysConfig, 1);
             }
         }
 
@@ -68,7 +68,7 @@ namespace TaskQueue.PTQTaskFactory
             int result = defaultValue;
             try
             {
-                string stringValue = ManagedConfigEngine.ConfigEngine.Instance.GetValue("INSTANTFUNDING", key);
+                string stringValue = ManagedConfigEngine.ConfigEngine.Instance.GetValue(IFConsts.DCE_CONFIG_GROUP, key);
                 if (!string.IsNullOrEmpty(stringValue))
                 {
                     int.TryParse(stringValue, out result);
@@ -87,7 +87,7 @@ namespace TaskQueue.PTQTaskFactory
         /// </summary>
         public static string CheckInstantFundingStatus(ref TQEntities tqEntites)
         {
-            string existingData = tqEntites.tq_map.Where(e => e.prefkey == "INSTANT_FUNDING_ENABLED").Select(e => e.prefvalue).FirstOrDefault();
+            string existingData = tqEntites.tq_map.Where(e => e.prefkey == IFConsts.InstantFundingEnabled).Select(e => e.prefvalue).FirstOrDefault();
 
             // Missing or empty means not yet confirmed, so report False without touching the
             // table.
@@ -102,7 +102,7 @@ namespace TaskQueue.PTQTaskFactory
             else
             {
                 // All matching rows are removed, not just the first, so duplicates do not survive.
-                var preference = tqEntites.tq_map.Where(e => e.prefkey == "INSTANT_FUNDING_ENABLED");
+                var preference = tqEntites.tq_map.Where(e => e.prefkey == IFConsts.InstantFundingEnabled);
                 foreach (var pref in preference)
                 {
                     tqEntites.tq_map.DeleteObject(pref);

@@ -56,7 +56,7 @@ namespace TaskQueue.PTQTaskFactory
                         if (instantfundingStatus.Equals("true", StringComparison.InvariantCultureIgnoreCase))
                         {
                             System.Collections.Generic.List<PrefDataWrite> dataList = new System.Collections.Generic.List<PrefDataWrite>();
-                            var data = new PrefDataWrite { key = "INSTANT_FUNDING_ENABLED", value = instantfundingStatus, task_id = taskResults.task_id };
+                            var data = new PrefDataWrite { key = IFConsts.InstantFundingEnabled, value = instantfundingStatus, task_id = taskResults.task_id };
                             dataList.Add(data);
 
                             CancellationToken ctknLocal = _taskObject.cln_tkn;
@@ -104,11 +104,11 @@ namespace TaskQueue.PTQTaskFactory
                 // add task specific data to results
                 taskResults.taskObject = new tq_task_queue
                 {
-                    task_owner_value = "admin",
+                    task_owner_value = IFConsts.InstantFundingTaskPermission,
                     task_type = TaskHelper.GetTaskTypeString(TASK_TYPE.INSTANT_FUNDING_TASK),
-                    task_data = "INSTANT",
+                    task_data = IFConsts.InstantFundingTaskName,
                     linked_entity_type = TaskHelper.GetLinkedTransTypeAsString(LINKED_ENTITY_TYPE.LET_NONE),
-                    linked_entity_id = "NO_ID"
+                    linked_entity_id = IFConsts.InstantFundingTaskEntityId
                 };
 
                 // A failed check is retried as a new task only while the config switch is still

@@ -116,7 +116,7 @@ namespace TaskQueue.PTQTaskFactory
                     {
                         // This branch is also reached when task_data is null, even though the
                         // message only names the preference.
-                        myResponse.ErrorDetails = "Rebill_V2enabled preference value is either undefined or false";
+                        myResponse.ErrorDetails = RebillHelper.REBILL_V2ENABLED_ERROR_STRING;
                         myResponse.taskSpecificData = BuildTaskSpecificData(requestModel.Intuit_Tid);
                         myResponse.taskResult = TASK_STATE.FAILED;
                     }

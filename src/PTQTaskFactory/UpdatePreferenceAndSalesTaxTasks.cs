@@ -123,7 +123,7 @@ namespace TaskQueue.PTQTaskFactory
                     {
                         // This branch also covers null task_data, not only a disabled V2
                         // preference.
-                        myResponse.ErrorDetails = "Rebill_V2enabled preference value is either undefined or false";
+                        myResponse.ErrorDetails = RebillHelper.REBILL_V2ENABLED_ERROR_STRING;
                         myResponse.taskSpecificData = BuildTaskSpecificData(requestModel.Intuit_Tid);
                         myResponse.taskResult = TASK_STATE.FAILED;
                     }
@@ -339,7 +339,7 @@ namespace TaskQueue.PTQTaskFactory
                     else
                     {
                         // Also used when task_data is null, despite the message wording.
-                        myResponse.ErrorDetails = "Rebill_V2enabled preference value is either undefined or false";
+                        myResponse.ErrorDetails = RebillHelper.REBILL_V2ENABLED_ERROR_STRING;
                         myResponse.taskSpecificData = BuildTaskSpecificData(requestModel.Intuit_Tid);
                         myResponse.taskResult = TASK_STATE.FAILED;
                     }
