@@ -14,8 +14,7 @@ namespace TaskQueue.PTQTaskFactory
                 // method returns an empty string without logging.
                 if (QueueMonitor.PaymentApiInitialize)
                 {
-                    Intuit.IntuitSyncManager.SyncManagerServiceCommonTypes.OAuthCredentials oAuth = new Intuit.IntuitSyncManager.SyncManagerServiceCommonTypes.OAuthCredentials();
-                    oAuth = QBProxy.Instance.GetPayOAuthCredentials();
+                    Intuit.IntuitSyncManager.SyncManagerServiceCommonTypes.OAuthCredentials oAuth = QBProxy.Instance.GetPayOAuthCredentials();
                     // new Uri throws on a null or malformed url; the catch below turns that into
                     // an empty header, so callers must treat an empty result as failure.
                     authString = ManagedCommon.Utils.OAuthBase.GetOAuthHeader(new Uri(url), requestMethod, oAuth.ConsumerKey, oAuth.ConsumerKeySecret, oAuth.AccessKey, oAuth.AccessKeySecret);

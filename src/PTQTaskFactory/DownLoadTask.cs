@@ -285,9 +285,8 @@ namespace TaskQueue.PTQTaskFactory
 
                 if (rm.StatusCode == 200)
                 {
-                    string ss = rm.Body;
                     JavaScriptSerializer rSerializer = new JavaScriptSerializer();
-                    rebillPaymentJson = rSerializer.Deserialize<RebillPaymentsJSON>(ss);
+                    rebillPaymentJson = rSerializer.Deserialize<RebillPaymentsJSON>(rm.Body);
                     taskResult = DTask_Results.TASK_SUCCESSFUL;
                 }
                 else

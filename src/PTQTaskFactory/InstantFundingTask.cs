@@ -48,8 +48,7 @@ namespace TaskQueue.PTQTaskFactory
                     {
                         // A fresh transaction id per call is recorded with the results so the
                         // request can be matched in tracing.
-                        Guid g = Guid.NewGuid();
-                        IntuitTid = g.ToString();
+                        IntuitTid = Guid.NewGuid().ToString();
                         instantfundingStatus = QBProxy.Instance.CheckInstantFundingStatus(IntuitTid);
                         // Only "true" counts as eligible; a null status throws here and is handled
                         // as a failure below.
@@ -68,7 +67,7 @@ namespace TaskQueue.PTQTaskFactory
                         else
                         {
                             taskResults.taskResult = TASK_STATE.FAILED;
-                            taskResults.ErrorDetails = taskResults.ErrorDetails = "Instant funding not eligible from AMS FundingStatus=" + instantfundingStatus;
+                            taskResults.ErrorDetails = "Instant funding not eligible from AMS FundingStatus=" + instantfundingStatus;
                             TraceMessage.Info("InstantFundingTask: Message=Instant funding not eligible from AMS FundingStatus=" + instantfundingStatus);
                         }
                     }
@@ -88,7 +87,7 @@ namespace TaskQueue.PTQTaskFactory
                 else
                 {
                     taskResults.taskResult = TASK_STATE.FAILED;
-                    taskResults.ErrorDetails = taskResults.ErrorDetails = "INSTANTFUNDING: DCE FLAG Disabled";
+                    taskResults.ErrorDetails = "INSTANTFUNDING: DCE FLAG Disabled";
                     TraceMessage.Info("InstantFundingTask: Message=DCE FLAG Disabled");
                 }
 

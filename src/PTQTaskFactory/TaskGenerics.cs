@@ -1103,23 +1103,20 @@ namespace TaskQueue.PTQTaskFactory
         /// <returns></returns>
         public TaskResponse GetTaskResponseTemplate()
         {
-            TaskResponse taskRespone;
+            TaskResponse taskResponse = new TaskResponse();
 
-            taskRespone = new TaskResponse();
-
-            taskRespone.task_id = this.task_id;
-            taskRespone.taskType = this.taskType;
-            taskRespone.task_uuid = this.task_uuid;
-            taskRespone.task_owner_type = this.taskOwnerType;
-            taskRespone.task_uuid = this.task_uuid;
-            taskRespone.ErrorDetails = string.Empty;
+            taskResponse.task_id = this.task_id;
+            taskResponse.taskType = this.taskType;
+            taskResponse.task_uuid = this.task_uuid;
+            taskResponse.task_owner_type = this.taskOwnerType;
+            taskResponse.ErrorDetails = string.Empty;
             // Defaults to FAILED, so a handler that never sets a result reports a retryable
             // failure.
-            taskRespone.taskResult = TASK_STATE.FAILED;
-            taskRespone.addSubTask = false;
-            taskRespone.taskObject = null;
+            taskResponse.taskResult = TASK_STATE.FAILED;
+            taskResponse.addSubTask = false;
+            taskResponse.taskObject = null;
 
-            return taskRespone;
+            return taskResponse;
         }
 
         public long task_id { get; set; }

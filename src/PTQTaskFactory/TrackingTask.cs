@@ -29,8 +29,7 @@ namespace TaskQueue.PTQTaskFactory
             // task_data must be a JSON object whose values are all strings; any other shape makes
             // Deserialize throw, and this method catches nothing.
             var javaScriptSerializer = new System.Web.Script.Serialization.JavaScriptSerializer();
-            Dictionary<string, string> taskData = new Dictionary<string, string>();
-            taskData = javaScriptSerializer.Deserialize<Dictionary<string, string>>(myTaskObject.task_data);
+            Dictionary<string, string> taskData = javaScriptSerializer.Deserialize<Dictionary<string, string>>(myTaskObject.task_data);
             taskResults.taskSpecificData = taskData;
 
             taskResults.taskResult = TASK_STATE.DONE;

@@ -125,8 +125,7 @@ namespace TaskQueue.PTQTaskFactory
                 };
                 // This query will generate header part along with
                 // any inner query
-                XmlDocument doc = new XmlDocument();
-                doc = GenerateAddCustomerQuery();
+                XmlDocument doc = GenerateAddCustomerQuery();
                 if (doc == null)
                 {
                     TraceMessage.Error("AddCustomer: GenerateAddCustomerQuery failed");
@@ -173,10 +172,8 @@ namespace TaskQueue.PTQTaskFactory
             }
             private XmlDocument GenerateAddCustomerQuery()
             {
-                XmlDocument doc = null;
-
                 // Generate xml request query
-                doc = new XmlDocument();
+                XmlDocument doc = new XmlDocument();
                 doc.AppendChild(doc.CreateXmlDeclaration("1.0", null, null));
                 // The qbxml processing instruction must come before the root element. The SDK
                 // reads the request version from it.
@@ -191,8 +188,7 @@ namespace TaskQueue.PTQTaskFactory
                 // this message set.
                 qbXMLMsgsRq.SetAttribute("onError", "stopOnError");
 
-                bool success = false;
-                success = BuildCustomerAddRq(doc, qbXMLMsgsRq);
+                bool success = BuildCustomerAddRq(doc, qbXMLMsgsRq);
 
                 if (!success)
                 {
@@ -353,8 +349,7 @@ namespace TaskQueue.PTQTaskFactory
                 };
                 // This query will generate header part along with
                 // any inner query
-                XmlDocument doc = new XmlDocument();
-                doc = GenerateAddCustomFieldQuery(toCompany);
+                XmlDocument doc = GenerateAddCustomFieldQuery(toCompany);
                 if (doc == null)
                 {
                     TraceMessage.Error("AddCustomField: GenerateAddCustomerQuery failed");
@@ -385,10 +380,8 @@ namespace TaskQueue.PTQTaskFactory
             }
             private static XmlDocument GenerateAddCustomFieldQuery(bool toCompany = true)
             {
-                XmlDocument doc = null;
-
                 // Generate xml request query
-                doc = new XmlDocument();
+                XmlDocument doc = new XmlDocument();
                 doc.AppendChild(doc.CreateXmlDeclaration("1.0", null, null));
                 doc.AppendChild(doc.CreateProcessingInstruction("qbxml", "version=\"13.0\""));
 

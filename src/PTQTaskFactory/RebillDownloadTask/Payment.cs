@@ -93,9 +93,7 @@ namespace TaskQueue.PTQTaskFactory.RebillDownloadTask
         // 1) Generate the QBXML Query
         private XmlDocument GeneratePaymentQuery()
         {
-            XmlDocument inputXMLDoc = null;
-
-            inputXMLDoc = new XmlDocument();
+            XmlDocument inputXMLDoc = new XmlDocument();
 
 
             inputXMLDoc.AppendChild(inputXMLDoc.CreateXmlDeclaration("1.0", null, null));
