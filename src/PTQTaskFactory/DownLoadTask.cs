@@ -53,10 +53,10 @@ namespace TaskQueue.PTQTaskFactory
             DTask_Results taskResult = DTask_Results.TASK_SUCCESSFUL;
             RebillPaymentsJSON rPaymentsJSON = null;
             string tId = string.Empty;
-            System.Threading.CancellationToken CLTH = myTaskObject.GetCancellationToken();
+            System.Threading.CancellationToken cnclTkn = myTaskObject.GetCancellationToken();
             try
             {
-                if (TQAPI.OpenSDKConnection(ref CLTH))
+                if (TQAPI.OpenSDKConnection(ref cnclTkn))
                 {
                     do
                     {
@@ -170,16 +170,16 @@ namespace TaskQueue.PTQTaskFactory
                 foreach (PaymentJSON payment in rPaymentsJSON.payments)
                 {
                     myTaskObject.GetCancellationToken().ThrowIfCancellationRequested();
-                    System.Threading.CancellationToken CLTH = myTaskObject.GetCancellationToken();
+                    System.Threading.CancellationToken cnclTkn = myTaskObject.GetCancellationToken();
                     Payment p = new Payment(payment);
                     DTErrorType dtErrorTyp = DTErrorType.CONTINUE_TO_NEXT_PAYMENT;
                     if (p.IsValidPayment())
                     {
                         bValidPayment = true;
                         SDKQueryBuilder sdkQuery = new SDKQueryBuilder(p);
-                        dtErrorTyp = sdkQuery.BuildandExecuteSDKQuery(ref dtDownloadResults, ref errorDescription, ref errorCode, ref CLTH);
+                        dtErrorTyp = sdkQuery.BuildandExecuteSDKQuery(ref dtDownloadResults, ref errorDescription, ref errorCode, ref cnclTkn);
                     }
-                    CLTH.ThrowIfCancellationRequested();
+                    cnclTkn.ThrowIfCancellationRequested();
                     // Invalid payments still advance the stored id so they are not fetched again;
                     // an ABORT_ALL payment does not advance it, so it is fetched again next run.
                     if ((payment != null) && (dtErrorTyp != DTErrorType.ABORT_ALL) && (payment.sPaymentId != null) && (payment.sPaymentId.Trim().Length > 0))
@@ -237,10 +237,10 @@ namespace TaskQueue.PTQTaskFactory
             PrefDataWrite prefWrite = new PrefDataWrite();
             prefWrite.key = LAST_PAYMENT_ID;
             prefWrite.value = paymentID;
-            List<PrefDataWrite> lPrefDataRead = new List<PrefDataWrite>();
-            lPrefDataRead.Add(prefWrite);
+            List<PrefDataWrite> lPrefDataWrite = new List<PrefDataWrite>();
+            lPrefDataWrite.Add(prefWrite);
             System.Threading.CancellationToken cnclTkn = myTaskObject.cln_tkn;
-            TQAPI.WritePreference(lPrefDataRead, waitForCompletion, ref cnclTkn);
+            TQAPI.WritePreference(lPrefDataWrite, waitForCompletion, ref cnclTkn);
         }
         private DTask_Results GetDataFromRebillCloud(Int64 lastPaymentID, Int32 pageSize,
                                             ref RebillPaymentsJSON rebillPaymentJson, out string tId)

@@ -21,7 +21,7 @@ namespace TaskQueue.PTQTaskFactory
         /// </summary>
         public static string DUMMY_TQ_DATA = "12345678"; // Arbitrary value
 
-        private static EMVDownloadTaskGeneric downloadTask = null;
+        private static EMVDownloadTaskGeneric emvDownloadTaskGeneric = null;
 
         private EMVDownloadTaskGeneric()
         {
@@ -29,11 +29,11 @@ namespace TaskQueue.PTQTaskFactory
 
         public static EMVDownloadTaskGeneric GetEMVDownloadTaskGeneric()
         {
-            if (downloadTask == null)
+            if (emvDownloadTaskGeneric == null)
             {
-                downloadTask = new EMVDownloadTaskGeneric();
+                emvDownloadTaskGeneric = new EMVDownloadTaskGeneric();
             }
-            return downloadTask;
+            return emvDownloadTaskGeneric;
         }
 
         public bool CanIRunInThisEnvironment()

@@ -93,7 +93,7 @@ namespace TaskQueue.PTQTaskFactory
                 myTaskObject.GetCancellationToken().ThrowIfCancellationRequested();
                 TaskResponse taskResponse = myTaskObject.GetTaskResponseTemplate();
                 TQAPI.UploadReceiptData pdfData = null;
-                bool taskStarted = false;
+                bool actionWarrantsCleanUp = false;
                 bool taskCompleted = false;
                 string taskResult = string.Empty;
                 string taskID = string.Empty;
@@ -123,7 +123,7 @@ namespace TaskQueue.PTQTaskFactory
                     if (taskCompleted == true)
                     {
                         taskResponse.taskResult = TASK_STATE.DONE;
-                        taskStarted = true;
+                        actionWarrantsCleanUp = true;
                         taskResponse.taskSpecificData = BuildUploadTaskData(taskID);
                     }
 
@@ -172,9 +172,9 @@ namespace TaskQueue.PTQTaskFactory
                     }
                 }
 
-                // taskStarted is set only on success, so this deletes after success, when no
-                // retries remain, or on permanent failure.
-                if (taskStarted == true || myTaskObject.pendingRetries == 0
+                // actionWarrantsCleanUp is set only on success, so this deletes after success,
+                // when no retries remain, or on permanent failure.
+                if (actionWarrantsCleanUp == true || myTaskObject.pendingRetries == 0
                     || taskResponse.taskResult == TASK_STATE.FAILED_PERMANENTLY)
                 {
                     //On DONE, pendingRetries == 0, FAILED_PERMANENTLY delete the pdf file present in ReceiptPDF folder.

@@ -8,17 +8,17 @@ namespace TaskQueue.PTQTaskFactory
     /// </summary>
     class PaymentsReceiptUploadTaskGeneric:IGeneric
     {
-        private static PaymentsReceiptUploadTaskGeneric ccTrxnUploadTask;
+        private static PaymentsReceiptUploadTaskGeneric paymentsReceiptUploadTaskGeneric;
         private PaymentsReceiptUploadTaskGeneric()
         {
         }
         public static PaymentsReceiptUploadTaskGeneric GetPaymentsReceiptUploadTaskGeneric()
         {
-            if (ccTrxnUploadTask == null)
+            if (paymentsReceiptUploadTaskGeneric == null)
             {
-                ccTrxnUploadTask = new PaymentsReceiptUploadTaskGeneric();
+                paymentsReceiptUploadTaskGeneric = new PaymentsReceiptUploadTaskGeneric();
             }
-            return ccTrxnUploadTask;
+            return paymentsReceiptUploadTaskGeneric;
         }
         public bool CanIRunInThisEnvironment()
         {

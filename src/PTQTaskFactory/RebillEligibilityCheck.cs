@@ -6,7 +6,7 @@ namespace TaskQueue.PTQTaskFactory
     using System.Collections.Specialized;
     using System.Threading;
 
-    class RebillEligibiliyResults
+    class RebillEligibilityResults
     {
         public string authId;
         public string tId;
@@ -36,7 +36,7 @@ namespace TaskQueue.PTQTaskFactory
         /// </summary>
         public object BuildTaskSpecificData(string tId, string rebillJSON)
         {
-            RebillEligibiliyResults taskEligibilityResults = new RebillEligibiliyResults();
+            RebillEligibilityResults taskEligibilityResults = new RebillEligibilityResults();
             taskEligibilityResults.authId = QBProxy.GetCompanyFileAuthId();
             taskEligibilityResults.tId = tId;
             if (!string.IsNullOrEmpty(rebillJSON))

@@ -13,7 +13,7 @@ namespace TaskQueue.PTQTaskFactory
     {
         #region Data Members
         private const string rebillBaseURL = "MAS.RebillBaseURL";
-        private const string httpHeader = "application/json"; 
+        private const string jsonContentType = "application/json"; 
         #endregion
         #region Properties
         public string BaseURI { get; set; }
@@ -50,8 +50,8 @@ namespace TaskQueue.PTQTaskFactory
             BaseURI = QBProxy.GetSBSSettingsFor(rebillBaseURL);
             URLParameter = string.Empty ;
             Method = string.Empty;
-            ContentType = httpHeader;
-            Accept = httpHeader;
+            ContentType = jsonContentType;
+            Accept = jsonContentType;
             ContentEncoding = string.Empty;
             CompanyId = string.Empty;
             Request_TimeOut = QBProxy.GetRequestTimeOut();

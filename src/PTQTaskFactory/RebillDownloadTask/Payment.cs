@@ -62,19 +62,19 @@ namespace TaskQueue.PTQTaskFactory.RebillDownloadTask
 
             TraceMessage.Info("AddPayment started");
             // 1) Generate the QBXML Query
-            XmlDocument InvQueryDoc = GeneratePaymentQuery();
+            XmlDocument paymentQueryDoc = GeneratePaymentQuery();
             // Cancellation is checked after building the request and before sending it, so nothing
             // is written once cancellation is requested.
             clnTkn.ThrowIfCancellationRequested();
-            if (InvQueryDoc == null)
+            if (paymentQueryDoc == null)
             {
                 TraceMessage.Error("AddPayment: GeneratePaymentQuery failed");
                 return sdkError;
             }
 
 
-            string response = TQAPI.ExecuteQuery(InvQueryDoc, ref clnTkn);
-            InvQueryDoc = null;
+            string response = TQAPI.ExecuteQuery(paymentQueryDoc, ref clnTkn);
+            paymentQueryDoc = null;
             // An empty string from ExecuteQuery is treated as a failed call, not as an empty
             // response.
             if (response == string.Empty)
@@ -197,14 +197,14 @@ namespace TaskQueue.PTQTaskFactory.RebillDownloadTask
             //</ReceivePaymentAddRq> 
 
             #endregion
-            XmlElement InvAddRqNode = doc.CreateElement("ReceivePaymentAddRq");
-            inner.AppendChild(InvAddRqNode);
+            XmlElement paymentAddRqNode = doc.CreateElement("ReceivePaymentAddRq");
+            inner.AppendChild(paymentAddRqNode);
 
-            XmlElement InvAddNode = doc.CreateElement("ReceivePaymentAdd");
-            InvAddRqNode.AppendChild(InvAddNode);
+            XmlElement paymentAddNode = doc.CreateElement("ReceivePaymentAdd");
+            paymentAddRqNode.AppendChild(paymentAddNode);
 
             XmlElement subNode = doc.CreateElement("CustomerRef");
-            InvAddNode.AppendChild(subNode);
+            paymentAddNode.AppendChild(subNode);
 
             // cusType decides whether CustomerID is sent as a ListID or as a FullName.
             if (cusType == CUSTTYPE.LISTID)
@@ -219,23 +219,22 @@ namespace TaskQueue.PTQTaskFactory.RebillDownloadTask
             // DateTime.Parse throws on an empty or unparsable txnDate, and an empty txnDate is
             // what a null JSON date turns into. It reads the date with the current culture.
             DateTime dt = DateTime.Parse(this.paymentJSON.txnDate);
-            // qbXML DATETYPE wants ISO dates, for example 2021-03-05. The name notwithstanding,
-            // this is not epoch time.
-            string dtstrInEpoch = dt.ToString("yyyy-MM-dd");
+            // qbXML DATETYPE wants ISO dates, for example 2021-03-05.
+            string dtQBFormat = dt.ToString("yyyy-MM-dd");
 
-            InvAddNode.AppendChild(MakeSimpleElem(doc, "TxnDate", dtstrInEpoch));
-            InvAddNode.AppendChild(MakeSimpleElem(doc, "RefNumber", REFNUMBER_REBILL + this.paymentJSON.sPaymentId));
+            paymentAddNode.AppendChild(MakeSimpleElem(doc, "TxnDate", dtQBFormat));
+            paymentAddNode.AppendChild(MakeSimpleElem(doc, "RefNumber", REFNUMBER_REBILL + this.paymentJSON.sPaymentId));
             // "F" formats with two decimals and a point in any culture, so 12.5 becomes "12.50".
-            InvAddNode.AppendChild(MakeSimpleElem(doc, "TotalAmount", this.paymentJSON.dAmount.ToString("F", System.Globalization.CultureInfo.InvariantCulture)));
+            paymentAddNode.AppendChild(MakeSimpleElem(doc, "TotalAmount", this.paymentJSON.dAmount.ToString("F", System.Globalization.CultureInfo.InvariantCulture)));
 
-            XmlElement TTNode = doc.CreateElement("PaymentMethodRef");
-            InvAddNode.AppendChild(TTNode);
-            TTNode.AppendChild(MakeSimpleElem(doc, "FullName", this.paymentJSON.ccInfo.paymentMethodName));
+            XmlElement paymentMethodRefNode = doc.CreateElement("PaymentMethodRef");
+            paymentAddNode.AppendChild(paymentMethodRefNode);
+            paymentMethodRefNode.AppendChild(MakeSimpleElem(doc, "FullName", this.paymentJSON.ccInfo.paymentMethodName));
 
-            InvAddNode.AppendChild(MakeSimpleElem(doc, "Memo", this.paymentJSON.memo));
+            paymentAddNode.AppendChild(MakeSimpleElem(doc, "Memo", this.paymentJSON.memo));
 
             XmlElement CCTxnInfoNode = doc.CreateElement("CreditCardTxnInfo");
-            InvAddNode.AppendChild(CCTxnInfoNode);
+            paymentAddNode.AppendChild(CCTxnInfoNode);
 
             XmlElement CCTxnInputInfoNode = doc.CreateElement("CreditCardTxnInputInfo");
             CCTxnInfoNode.AppendChild(CCTxnInputInfoNode);
@@ -272,7 +271,7 @@ namespace TaskQueue.PTQTaskFactory.RebillDownloadTask
             if (linesAdded)
             {
                 XmlElement AppliedToTxnAddNode = doc.CreateElement("AppliedToTxnAdd");
-                InvAddNode.AppendChild(AppliedToTxnAddNode);
+                paymentAddNode.AppendChild(AppliedToTxnAddNode);
 
                 XmlElement TxnIDNode = doc.CreateElement("TxnID");
                 AppliedToTxnAddNode.AppendChild(TxnIDNode);
@@ -286,7 +285,7 @@ namespace TaskQueue.PTQTaskFactory.RebillDownloadTask
             {
                 // With no invoice, the accounting software applies the payment to open invoices
                 // itself.
-                InvAddNode.AppendChild(MakeSimpleElem(doc, "IsAutoApply", "1"));
+                paymentAddNode.AppendChild(MakeSimpleElem(doc, "IsAutoApply", "1"));
             }
 
             return true;
@@ -300,10 +299,10 @@ namespace TaskQueue.PTQTaskFactory.RebillDownloadTask
         /// </summary>
         private SDKError ProcessResponse(string response, ref DTDownloadResults dtDownloadResults)
         {
-            SDKError sdkErrorInv = new SDKError();
-            sdkErrorInv.errStatusCode = "";
-            sdkErrorInv.errMessage = "";
-            sdkErrorInv.errSeverity = "";
+            SDKError sdkErrorPayment = new SDKError();
+            sdkErrorPayment.errStatusCode = "";
+            sdkErrorPayment.errMessage = "";
+            sdkErrorPayment.errSeverity = "";
 
 
             if (Invoiceobj != null && Invoiceobj.HasValidLineItems())
@@ -358,10 +357,10 @@ namespace TaskQueue.PTQTaskFactory.RebillDownloadTask
                 string statusSeverity = rsAttributes.GetNamedItem("statusSeverity").Value;
                 string statusMessage = rsAttributes.GetNamedItem("statusMessage").Value;
                 respMsg.AppendFormat("statusCode = {0}, statusSeverity = {1}, statusMessage = {2}", statusCode, statusSeverity, statusMessage);
-                sdkErrorInv = new SDKError();
-                sdkErrorInv.errStatusCode = statusCode;
-                sdkErrorInv.errSeverity = statusSeverity;
-                sdkErrorInv.errMessage = statusMessage;
+                sdkErrorPayment = new SDKError();
+                sdkErrorPayment.errStatusCode = statusCode;
+                sdkErrorPayment.errSeverity = statusSeverity;
+                sdkErrorPayment.errMessage = statusMessage;
 
                 TraceMessage.Info("Payment ProcessResponse: Response done success. Customer- " + CustomerID + " Message-" + respMsg?.ToString());
             }
@@ -372,27 +371,27 @@ namespace TaskQueue.PTQTaskFactory.RebillDownloadTask
 
             // When no ReceivePaymentAddRs is found, the status stays empty, so the payment is
             // counted as failed with an empty error code.
-            if (sdkErrorInv.errStatusCode == "0")
+            if (sdkErrorPayment.errStatusCode == "0")
             {
                 dtDownloadResults.paymentsCreated++;
             }
             else
             {
                 //if invalid names issue, check with customers are created in that time and skip the tally
-                if ((sdkErrorInv.errSeverity == "Error") && customer != null && customer.GetCustomerListID().Trim().Length > 0 && sdkErrorInv.errMessage.Contains(customer.GetCustomerListID().Trim()))
+                if ((sdkErrorPayment.errSeverity == "Error") && customer != null && customer.GetCustomerListID().Trim().Length > 0 && sdkErrorPayment.errMessage.Contains(customer.GetCustomerListID().Trim()))
                 {
                     //no error to tally
                 }
                 else
                 {
                     dtDownloadResults.paymentsFailed++;
-                    dtDownloadResults.paymentsErrorCodes.Add(sdkErrorInv.errStatusCode);
+                    dtDownloadResults.paymentsErrorCodes.Add(sdkErrorPayment.errStatusCode);
                     TraceMessage.Error("Payment ProcessResponse: failed in payments.ProcessResponse ");
                 }
             }
 
 
-            return sdkErrorInv;
+            return sdkErrorPayment;
         }
 
         private XmlElement MakeSimpleElem(XmlDocument doc, String tagName, String tagVal)
@@ -536,16 +535,16 @@ namespace TaskQueue.PTQTaskFactory.RebillDownloadTask
             TraceMessage.Info("Checking Payment already downloaded or not");
             // 1) Generate the QBXML Query
             clnTkn.ThrowIfCancellationRequested();
-            XmlDocument InvQueryDoc = GeneratePaymentExistQuery(refNumber);
-            if (InvQueryDoc == null)
+            XmlDocument paymentQueryDoc = GeneratePaymentExistQuery(refNumber);
+            if (paymentQueryDoc == null)
             {
                 TraceMessage.Error("AddPayment: GeneratePaymentQuery failed");
                 return sdkError;
             }
 
 
-            string response = TQAPI.ExecuteQuery(InvQueryDoc, ref clnTkn);
-            InvQueryDoc = null;
+            string response = TQAPI.ExecuteQuery(paymentQueryDoc, ref clnTkn);
+            paymentQueryDoc = null;
             if (response == string.Empty)
             {
                 TraceMessage.Error("AddPayment: ExecuteQuery failed");
