@@ -191,7 +191,7 @@ namespace TaskQueue
             }
             DateTime currentUTCTime = DateTime.UtcNow;
             DateTime expiryDate = DateTime.UtcNow.AddHours(InstantFundingTaskGeneric.TASK_VALIDITY);
-            return AddSingletonTask(TASK_TYPE.INSTANT_FUNDING_TASK, "INSTANT", LINKED_ENTITY_TYPE.LET_NONE, "NO_ID", InstantFundingTaskGeneric.TASK_RETRY_COUNT, currentUTCTime, expiryDate, "admin");
+            return AddSingletonTask(TASK_TYPE.INSTANT_FUNDING_TASK, IFConsts.InstantFundingTaskName, LINKED_ENTITY_TYPE.LET_NONE, IFConsts.InstantFundingTaskEntityId, InstantFundingTaskGeneric.TASK_RETRY_COUNT, currentUTCTime, expiryDate, IFConsts.InstantFundingTaskPermission);
         }
 
         /// <summary>

@@ -27,8 +27,8 @@ namespace TaskQueue
     public class QueueMonitor : IDisposable
     {
         /// <summary>
-        /// These values are compared as plain ints against what logCurrentTokenMethodInUse returns;
-        /// 340 is checked literally in CheckForOAuthTokenAvailability and HandleResponse.
+        /// These values are compared as plain ints against what logCurrentTokenMethodInUse returns,
+        /// in CheckForOAuthTokenAvailability and HandleResponse.
         /// </summary>
         public enum USE_METHOD { 
             METHOD_USER_TOKENS = 84, 
@@ -445,7 +445,7 @@ namespace TaskQueue
 
                     // With any method other than shared tokens the prompt is suppressed, even if
                     // such tasks are waiting.
-                    if(rslt != 340)
+                    if(rslt != (int)USE_METHOD.METHOD_SHARED_TOKENS)
                     {
                         bIsAuthtokenRequired = false;
                     }
@@ -1818,7 +1818,7 @@ namespace TaskQueue
                                         case TASK_OWNER_TYPE.MACHINE_SPECIFIC:
                                             isTaskAdded = AddTask.AddMachineSpecificTask(TaskHelper.GetTaskTypeEnum(tResp.taskObject.task_type), tResp.taskObject.task_data,
                                           TaskHelper.GetLinkedTransTypeFromString(tResp.taskObject.linked_entity_type), tResp.taskObject.linked_entity_id,
-                                          (ushort)tResp.taskObject.retry_count, tResp.taskObject.scheduled_date.ToString("yyyy-MM-dd HH:mm:ss"), tResp.taskObject.expiry_date.ToString("yyyy-MM-dd HH:mm:ss"));
+                                          (ushort)tResp.taskObject.retry_count, tResp.taskObject.scheduled_date.ToString(Featuresbridge.DB_DATE_FORMAT), tResp.taskObject.expiry_date.ToString(Featuresbridge.DB_DATE_FORMAT));
                                             break;
                                     }
                                     
@@ -2172,7 +2172,7 @@ namespace TaskQueue
         private void HandleResponse(ref TaskResponse tResp)
         {
             // On a 401 the auth cache is refreshed and the token method decided again. Only when
-            // shared tokens (340) are still in use is the user asked to sign in. The failed result
+            // shared tokens are still in use is the user asked to sign in. The failed result
             // is still recorded, so the usual retry applies.
             if (tResp.error_code == 401)
             {
@@ -2181,7 +2181,7 @@ namespace TaskQueue
                 QBProxy.Instance.determineTokenMethodToUse("401-response");
                 int rslt = QBProxy.Instance.logCurrentTokenMethodInUse("401-response-refresh");
                 //Failed with shared tokens, so prompt for login to get new overwriting tokens.
-                if (rslt == 340)
+                if (rslt == (int)USE_METHOD.METHOD_SHARED_TOKENS)
                 {
                     bool isSingleTokenFlag = false;
                     TQAPI.NotifyUserForPaymentsLogin(uiDispatcher, isSingleTokenFlag);
