@@ -434,11 +434,8 @@ namespace TaskQueue
         {
             if (PaymentApiInitialize == true)
             {
-                // This initial value is always overwritten by the next line.
-                int rslt = 340;
-                rslt = QBProxy.Instance.logCurrentTokenMethodInUse("401-response");
-                WebHeaderCollection headerCollection = new WebHeaderCollection();
-                headerCollection = QBProxy.Instance.GetPayWebHeaderCollection();
+                int rslt = QBProxy.Instance.logCurrentTokenMethodInUse("401-response");
+                WebHeaderCollection headerCollection = QBProxy.Instance.GetPayWebHeaderCollection();
                 if (headerCollection == null)
                 {
                     bIsAuthtokenRequired = IsTaskRquiredAuthTokenPresentInDB();
@@ -910,8 +907,7 @@ namespace TaskQueue
                                 // entity and task type may still need it.
                                 if (!RemainingSet.Contains(taskInqueue.linked_entity_id + taskInqueue.linked_entity_type + taskInqueue.task_type) && QMTHelper.IsTaskRequiredUserLevelFilePathPermission(taskInqueue.task_type))
                                 {
-                                    TQAPI.UploadPDFData getUploadDataFromtask = null;
-                                    getUploadDataFromtask = TQAPI.GetPDFData(taskInqueue.task_data);
+                                    TQAPI.UploadPDFData getUploadDataFromtask = TQAPI.GetPDFData(taskInqueue.task_data);
                                     if (getUploadDataFromtask != null)
                                     {
                                         QBProxy.Instance.DeletePdfFile(getUploadDataFromtask.PDFPath);

@@ -249,7 +249,7 @@ namespace TaskQueue
                 {
                     // The (priority, delegate) form: Mono's WindowsBase leaves the
                     // (delegate, priority, args) form unimplemented.
-                    uiDispatcher.BeginInvoke(DispatcherPriority.Background, (Delegate)new Action(() =>
+                    uiDispatcher.BeginInvoke(DispatcherPriority.Background, new Action(() =>
                     {
                         QBProxy.Instance.ShowLoginIcon(bUpdateDB);
                     }));
