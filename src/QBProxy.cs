@@ -51,7 +51,7 @@ namespace TaskQueue
         /// Held in milliseconds; InitializeRequestTimeOut keeps this 30000 default unless the
         /// bridge returns a positive number of seconds.
         /// </summary>
-        private static int reuest_timeout = 30000;//30 seconds
+        private static int request_timeout = 30000;//30 seconds
 
         /// <summary>
         /// Created signalled, so the first waiter passes at once; as an AutoResetEvent it lets one
@@ -948,13 +948,13 @@ namespace TaskQueue
             if(timeout_sec >0)
             {
                 // Seconds become milliseconds, for example 45 gives 45000.
-                reuest_timeout = timeout_sec * 1000;
+                request_timeout = timeout_sec * 1000;
             }
         }
 
         public static int GetRequestTimeOut()
         {
-            return reuest_timeout;
+            return request_timeout;
         }
 
         #endregion

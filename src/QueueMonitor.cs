@@ -409,18 +409,18 @@ namespace TaskQueue
             String[] token = new String[2];
 
             String[] strAttributes = conn.Split(';');
-            String doubleQuate = '"'.ToString();
+            String doubleQuote = '"'.ToString();
             foreach (String attribute in strAttributes)
             {
                 // The match is on Contains, not on a prefix. Whichever matching attribute comes
                 // last in the string wins.
                 if (attribute.ToUpper().Contains("UID="))
                 {
-                    token[0] = attribute.Split(new[] { '=' }, 2)[1].Replace(doubleQuate, "");
+                    token[0] = attribute.Split(new[] { '=' }, 2)[1].Replace(doubleQuote, "");
                 }
                 else if (attribute.ToUpper().Contains("PWD="))
                 {
-                    token[1] = attribute.Split(new[] { '=' }, 2)[1].Replace(doubleQuate, "");
+                    token[1] = attribute.Split(new[] { '=' }, 2)[1].Replace(doubleQuote, "");
                 }
             }
             return token;
@@ -800,7 +800,7 @@ namespace TaskQueue
             String STR_DONE, STR_EXPIRED, STR_PFAILED, STR_SKIPPED, STR_FAILED, STR_ABORTED, STR_SCHEDULED;
 
             bool isSuccess = false;
-            DateTime currentUTCTime, TWENTYONE_DAYS_BEFORE;
+            DateTime currentUTCTime, cleanupCutoffDate;
             List<String> deletableTasks;
             String STR_MSPECIFIC, STR_STARTED;
             bool hasGlobalLock;
@@ -837,7 +837,7 @@ namespace TaskQueue
                             
                             // For example, with the default 21 days, a run at noon UTC on any day
                             // removes tasks created before noon 21 days earlier.
-                            TWENTYONE_DAYS_BEFORE = DateTime.UtcNow.AddDays(-cleanup_span_in_days);
+                            cleanupCutoffDate = DateTime.UtcNow.AddDays(-cleanup_span_in_days);
                             // Read once here, so a lock that lapses during cleanup still counts as
                             // held for this query.
                             hasGlobalLock = HasGlobalLock();
@@ -854,7 +854,7 @@ namespace TaskQueue
                              )
                              .Join(tqEntites.tq_task_queue, recsToExecute => recsToExecute.task_id,
                              recsData => recsData.task_id, (recsToExecute, recsData) => new { recsToExecute, recsData })
-                             .Where(e => e.recsData.db_creation_date < TWENTYONE_DAYS_BEFORE && deletableTasks.Contains(e.recsData.task_type) &&
+                             .Where(e => e.recsData.db_creation_date < cleanupCutoffDate && deletableTasks.Contains(e.recsData.task_type) &&
                                 (e.recsData.task_owner_type != STR_MSPECIFIC && hasGlobalLock == true ||
                                 (e.recsData.task_owner_type == STR_MSPECIFIC && e.recsData.task_owner_value == machineID)))
                              .Select(e => e.recsData.task_id);
@@ -883,14 +883,14 @@ namespace TaskQueue
                             // Ids with a STARTED or SCHEDULED row. Together with tasks that were
                             // never scheduled, they form the live set used to decide whether a
                             // shared PDF is still needed.
-                            var eligibilityIdListCompleted = tqEntites.tq_task_execution.Where(e =>
+                            var startedOrScheduledIdList = tqEntites.tq_task_execution.Where(e =>
                                 e.execution_status == STR_STARTED || e.execution_status == STR_SCHEDULED
                                 ).Select(e => e.task_id).ToList();
 
                             var uniqueTasksInTaskExecution = tqEntites.tq_task_execution.Select(e => e.task_id).Distinct().ToList();
                             var tasksNeverScheduled = tqEntites.tq_task_queue.Where(e=> !uniqueTasksInTaskExecution.Contains(e.task_id)).Select(e=> e.task_id).ToList();
 
-                            tasksNeverScheduled.AddRange(eligibilityIdListCompleted);
+                            tasksNeverScheduled.AddRange(startedOrScheduledIdList);
 
                             var RemainingSet = tqEntites.tq_task_queue
                                 .Where(e => tasksNeverScheduled.Contains(e.task_id)

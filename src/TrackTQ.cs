@@ -216,8 +216,8 @@ namespace TaskQueue
             trackingData.taskqueueStatusDump = queueStatusDump;
 
 
-            JavaScriptSerializer det = new JavaScriptSerializer();
-            string messageToSend_statusDump = det.Serialize(trackingData);
+            JavaScriptSerializer serializer = new JavaScriptSerializer();
+            string messageToSend_statusDump = serializer.Serialize(trackingData);
             POSTTrackingData(messageToSend_statusDump);
         }
 
@@ -229,8 +229,8 @@ namespace TaskQueue
                                                                                                 dataVersion, companyGuid,
                                                                                                 qbVersion, qbSku, buildNumber, buildPatchNumber, isMuMode, isHostingModeOn, isAdminUser, country,
                                                                                                 stateChange);
-            JavaScriptSerializer det = new JavaScriptSerializer();
-            string messageToSend = det.Serialize(trackingData);
+            JavaScriptSerializer serializer = new JavaScriptSerializer();
+            string messageToSend = serializer.Serialize(trackingData);
             POSTTrackingData(messageToSend);
             // Instant-funding state changes are also written to the payments log through
             // LogMessage.

@@ -35,24 +35,24 @@ namespace TaskQueue.DataAccess
             // the text after the first '=' is kept. A null con throws here.
             String[] parseCon = con.Split(';');
             // Double quotes are removed from every value.
-            String cNull = '"'.ToString();
+            String doubleQuote = '"'.ToString();
             foreach (string str in parseCon)
             {
                 if (str.ToUpper().Contains("UID="))
                 {
-                    this.Uid = str.Split(new[] { '=' }, 2)[1].Replace(cNull, "");
+                    this.Uid = str.Split(new[] { '=' }, 2)[1].Replace(doubleQuote, "");
                 }
                 else if (str.ToUpper().Contains("PWD="))
                 {
-                    this.Password = str.Split(new[] { '=' }, 2)[1].Replace(cNull, "");
+                    this.Password = str.Split(new[] { '=' }, 2)[1].Replace(doubleQuote, "");
                 }
                 else if (str.ToUpper().Contains("ENG=") || (str.ToUpper().Contains("SERVERNAME")))
                 {
-                    this.DataEngine = str.Split(new[] { '=' }, 2)[1].Replace(cNull, "");
+                    this.DataEngine = str.Split(new[] { '=' }, 2)[1].Replace(doubleQuote, "");
                 }
                 else if (str.ToUpper().Contains("DBF="))
                 {
-                    this.FileName = str.Split(new[] { '=' }, 2)[1].Replace(cNull, "");
+                    this.FileName = str.Split(new[] { '=' }, 2)[1].Replace(doubleQuote, "");
                 }
             }
             // A QuickBooks caller leaves out DatabaseFile and connects to the server only.
